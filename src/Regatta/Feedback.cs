@@ -119,15 +119,15 @@ public sealed class Feedback : MonoBehaviour {
         found = Tone("Salvage", .34f, 740, 988, 1480); charm = Tone("Charm", .45f, 587, 880, 1175, 1760);
         curse = Tone("Curse", .55f, 349, 247, 175, 117); spring = Sweep("Spring", .35f, 130, 1400, .09f);
         hammer = Clip("Oak knock", RegattaSounds.Knock(219, 1)); rescued = Tone("Back aboard", .46f, 440, 554, 659);
-        // Fiddle, Timber and Spring reuse the boost, hammer and spring clips rather than baking
+        // Hurricane, Timber and Boots reuse the boost, hammer and spring clips rather than baking
         // copies.
-        calls[(int)Power.Fiddle] = boost; calls[(int)Power.Spirit] = Tone("Spirit bells", .67f, 1175, 1568, 1760, 2349);
-        calls[(int)Power.Thunder] = Sweep("Deep growl", .75f, 130, 36, .19f); calls[(int)Power.Timber] = hammer;
-        calls[(int)Power.Shark] = Tone("Shark fins", .51f, 110, 117, 110, 117); calls[(int)Power.Tide] = Sweep("Swirl", .69f, 480, 52, .71f);
-        calls[(int)Power.Spring] = spring; calls[(int)Power.Parrot] = Tone("Squawk", .33f, 1397, 1175, 1568, 784);
+        calls[(int)Power.Hurricane] = boost; calls[(int)Power.Ghost] = Tone("Spirit bells", .67f, 1175, 1568, 1760, 2349);
+        calls[(int)Power.Kraken] = Sweep("Deep growl", .75f, 130, 36, .19f); calls[(int)Power.Timber] = hammer;
+        calls[(int)Power.Sharks] = Tone("Shark fins", .51f, 110, 117, 110, 117); calls[(int)Power.Whirlpool] = Sweep("Swirl", .69f, 480, 52, .71f);
+        calls[(int)Power.Boots] = spring; calls[(int)Power.Parrot] = Tone("Squawk", .33f, 1397, 1175, 1568, 784);
         calls[(int)Power.Fog] = Sweep("Foghorn", .85f, 174, 135, .07f); calls[(int)Power.Anchor] = Tone("Heavy chain", .5f, 440, 330, 220, 110);
-        calls[(int)Power.Compass] = Tone("Lost bearing", .54f, 880, 622, 880, 415); calls[(int)Power.Quickening] = Sweep("Skimming", .56f, 310, 1650, .24f);
-        calls[(int)Power.Mine] = Tone("Barrel drop", .28f, 330, 165, 82); calls[(int)Power.Wave] = Sweep("Breaker", 1.16f, 68, 220, .86f);
+        calls[(int)Power.Compass] = Tone("Lost bearing", .54f, 880, 622, 880, 415); calls[(int)Power.Fish] = Sweep("Skimming", .56f, 310, 1650, .24f);
+        calls[(int)Power.Bomb] = Tone("Barrel drop", .28f, 330, 165, 82); calls[(int)Power.Wave] = Sweep("Breaker", 1.16f, 68, 220, .86f);
         burst = Sweep("Barrel burst", .57f, 148, 28, .82f); alert = Tone("Look out", .33f, 784, 523, 784);
         deflect = Tone("Counter", .38f, 587, 880, 1175);
         // Cannonballs are visual only: colliders are off, and each sphere starts hidden with its

@@ -1036,7 +1036,7 @@ public sealed class Lan : IDisposable
             ship.Anchor = r.ReadSingle();
             ship.Pickup = r.ReadSingle();
             ship.UseFlash = r.ReadSingle();
-            if ((uint)ship.Item > (uint)Power.Siren || (uint)ship.Used > (uint)Power.Siren || ship.Target is < -1 or >= 4) return false;
+            if ((uint)ship.Item > (uint)Power.Wave || (uint)ship.Used > (uint)Power.Wave || ship.Target is < -1 or >= 4) return false;
             Pool pool = race.Pools[seat];
             pool.P = ReadVector(r);
             pool.Life = r.ReadSingle();
