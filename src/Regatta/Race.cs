@@ -2566,7 +2566,7 @@ namespace Regatta
             (side == 0 ? -MathF.PI : MathF.PI) / 2 + Math.Clamp(aim, -1, 1) * StationSweep;
 
         /// Muzzle position and launch velocity of a gun station.
-        public static (Vector2, Vector2) StationPath(Vector2 hull, float heading, Vector2 drift, int side, float aim) =>
+        public static (Vector2 Start, Vector2 Direction) StationPath(Vector2 hull, float heading, Vector2 drift, int side, float aim) =>
             (hull + Course.Rotate(new Vector2(side == 0 ? -3 : 3, 0), heading),
              Course.Forward(heading + StationAngle(side, aim)) * 36 + drift);
 

@@ -167,7 +167,7 @@ namespace Regatta
                 Add(Pad.Hook, race.Linked(Owner, hookTarget) ? "Cut rope" : "Grapple",
                     width - 322, 130, 130, 60, Shape.Tab, false, 1f);
             // Items are never offered in practice.
-            bool has = !practice && Boat.Item != ItemKind.None;
+            bool has = !practice && Boat.Item != Power.None;
             if (Me.Driving)
             {
                 // When Brace is available it takes the anchor coin, and Use shifts to the coin

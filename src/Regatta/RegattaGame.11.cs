@@ -35,6 +35,8 @@ namespace Regatta
             // The real slider owns input, while a custom track, fill and thumb are drawn on top.
             float p = Mathf.InverseLerp(min, max, value) * 360; Box(origin.x, y + 31, 360, 5, Ink, 2); Box(origin.x, y + 31, p, 5, Sea, 2); Box(origin.x + p - 8, y + 25, 16, 17, Gold, 8);
         }
+        // Top-left corner of a slider panel: rows are placed below it and the track starts at x.
+        struct Origin { public float x, y; }
         /// <summary>
         /// Integer settings start at the levels given here, and every bool starts false.
         /// </summary>
@@ -65,6 +67,8 @@ namespace Regatta
             }
         }
         // Waits some frames, captures the screen (rendering offscreen from a detail angle or when the capture is empty) and saves it as a PNG.
+        // A capture holds an image when its pixels are not all one flat colour.
+        static bool HasImage(Texture2D image) { var pixels = image.GetPixels32(); return pixels.Any(p => p.r != pixels[0].r || p.g != pixels[0].g || p.b != pixels[0].b); }
         IEnumerator Frame(string name,int frames=8,Transform detail=null) { for(int i=0;i<frames;i++) yield return null; yield return new WaitForEndOfFrame(); var image=ScreenCapture.CaptureScreenshotAsTexture(); if(detail||!HasImage(image)) { Vector3 oldPos=view.transform.position; Quaternion oldRot=view.transform.rotation; if(detail) { bool side=name=="DeckSide", backToTraffic=name.StartsWith("Observer"); Vector3 target=detail.position + (side ? Vector3.zero : Vector3.up*.94f - detail.right*.73f); view.transform.position=target + (side ? detail.right*2.45f : detail.forward*2.7f) + Vector3.up*.32f; if(backToTraffic) { target=detail.position+Vector3.up*1.05f; view.transform.position=target-detail.forward*3.45f+detail.right*2.8f+Vector3.up*.8f; } view.transform.LookAt(target); } Debug.Log("Capturing offscreen: "+name); RenderTexture old=RenderTexture.active; var texture=RenderTexture.GetTemporary(Screen.width,Screen.height,24,RenderTextureFormat.ARGB32,RenderTextureReadWrite.Default,view.allowMSAA ? runtimePipeline.msaaSampleCount : 1); view.targetTexture=texture; view.Render(); RenderTexture.active=texture; image.ReadPixels(new Rect(0,0,Screen.width,Screen.height),0,0); image.Apply(); view.targetTexture=null; RenderTexture.active=old; RenderTexture.ReleaseTemporary(texture); view.transform.SetPositionAndRotation(oldPos,oldRot);} rendered&=HasImage(image);File.WriteAllBytes(Path.Combine(Application.dataPath,name+".png"),image.EncodeToPNG());Destroy(image);Debug.Log("Regatta check: "+name); }
     }
 }

@@ -174,6 +174,7 @@ namespace Regatta
             Next,
         }
 
+#if REPEATED_IN_10 // RegattaGame.10.cs declares PadButton and Shape (with Shape.Rect); only that copy is built.
         private struct PadButton
         {
             public Rect Bounds;
@@ -184,6 +185,7 @@ namespace Regatta
             public float Charge;
         }
 
+#endif
         private enum Page
         {
             Title,
@@ -200,6 +202,7 @@ namespace Regatta
             Journal,
         }
 
+#if REPEATED_IN_10
         /// <summary>
         /// Each value is assigned to a PadButton through its Shape field.
         /// </summary>
@@ -210,5 +213,6 @@ namespace Regatta
             Pill,
             Tab,
         }
+#endif
     }
 }

@@ -241,6 +241,16 @@ namespace Regatta
                 // less than 1.9 pixels from the middle column.
                 return y > 54 && y < 70 || y < 37 - 0.73f*fallingX || fallingX < 1.9f ? Gold : Marine;
             });
+            // A cutter under sail: a hull across the bottom rows, a mast, the mainsail aft of it
+            // and a jib forward; everything else is clear.
+            Color Emblem(float x, float y)
+            {
+                if (y >= 12 && y < 28 && Mathf.Abs(x - 47.5f) < 40 - (28 - y)*0.9f) return y > 23 ? Gold : Bronze;
+                if (y >= 28 && y < 88 && Mathf.Abs(x - 46) < 2.5f) return Ink;
+                if (y >= 34 && y < 84 && x > 50 && x < 50 + (84 - y)*0.7f) return Paper;
+                if (y >= 40 && y < 80 && x < 42 && x > 42 - (y - 40)*0.6f) return Paper;
+                return Color.clear;
+            }
             cutter = Paint(96, 96, (x, y) => Emblem(x, y));
             flotilla = Paint(144, 96, (x, y) =>
             {

@@ -600,6 +600,10 @@ namespace Regatta
             scenery.Calm = fleet.Calm = prefs.Calm;
         }
 
+        // A volume or feel level runs 0–4: left and right step it, and A steps up, wrapping to 0.
+        static void Level(ref int level, int delta, bool toggle) => level = toggle ? (level + 1) % 5 : Mathf.Clamp(level + delta, 0, 4);
+        static void Flip(ref bool on, bool toggle) { if (toggle) on = !on; }
+
         private void OpenOptions()
         {
             options = true;

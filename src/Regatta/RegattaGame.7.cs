@@ -57,19 +57,19 @@ public sealed partial class RegattaGame : MonoBehaviour {
         // track, a gold fill in proportion to the value and a handle.
         void Fader(int index, string name, ref int value, bool right) {
             float stackX = right ? x + 424 : x, stackY = y + 127 + index * 57;
-            Text(stackX, stackY, 204, 23, $"{name}    {value}%", 15, Mist, TextAnchor.MiddleLeft);
+            Text(stackX, stackY, 204, 23, $"{name}    {value * 25}%", 15, Mist, TextAnchor.MiddleLeft);
             Rect bar = new Rect(stackX + 216, stackY + 3, 176, 23);
             GUI.DrawTexture(new Rect(bar.x, bar.y + 8, bar.width, 7), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Ink, 0, 1);
-            GUI.DrawTexture(new Rect(bar.x, bar.y + 8, bar.width * value / 100, 7), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Gold, 0, 1);
-            GUI.DrawTexture(new Rect(bar.x + bar.width * value / 100 - 6, bar.y, 12, bar.height), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Paper, 0, 6);
-            // A click maps its position to a percent snapped to 5. A click 88 units into the
-            // 176-wide bar gives round(50 / 5) * 5 = 50.
-            if (bar.Contains(Event.current.mousePosition) && Event.current.type == EventType.MouseDown) value = Mathf.Clamp(Mathf.RoundToInt((Event.current.mousePosition.x - bar.x) / bar.width * 100 / 5) * 5, 0, 100);
-            // Scrolling up (negative delta.y) adds 5 and scrolling down subtracts 5, clamped to
-            // 0–100. This only happens with no gamepad connected.
-            if (!pad && bar.Contains(Event.current.mousePosition) & Event.current.type == EventType.ScrollWheel) value = Mathf.Clamp(value + (Event.current.delta.y < 0 ? 5 : -5), 0, 100);
+            GUI.DrawTexture(new Rect(bar.x, bar.y + 8, bar.width * value / 4, 7), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Gold, 0, 1);
+            GUI.DrawTexture(new Rect(bar.x + bar.width * value / 4 - 6, bar.y, 12, bar.height), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Paper, 0, 6);
+            // The value is a level from 0 to 4, shown as a percent. A click maps its position to
+            // the nearest level: 88 units into the 176-wide bar gives round(2) = 2, shown as 50%.
+            if (bar.Contains(Event.current.mousePosition) && Event.current.type == EventType.MouseDown) value = Mathf.Clamp(Mathf.RoundToInt((Event.current.mousePosition.x - bar.x) / bar.width * 4), 0, 4);
+            // Scrolling up (negative delta.y) adds a level and scrolling down takes one, clamped to
+            // 0–4. This only happens with no gamepad connected.
+            if (!pad && bar.Contains(Event.current.mousePosition) & Event.current.type == EventType.ScrollWheel) value = Mathf.Clamp(value + (Event.current.delta.y < 0 ? 1 : -1), 0, 4);
             // A drag moves the value only while this fader's name is the focused control name.
-            if (!pad && Event.current.type == EventType.MouseDrag && GUI.GetNameOfFocusedControl() == name) value = Mathf.Clamp(Mathf.RoundToInt((Event.current.mousePosition.x - bar.x) / bar.width * 100 / 5) * 5, 0, 100);
+            if (!pad && Event.current.type == EventType.MouseDrag && GUI.GetNameOfFocusedControl() == name) value = Mathf.Clamp(Mathf.RoundToInt((Event.current.mousePosition.x - bar.x) / bar.width * 4), 0, 4);
             if (!pad && Event.current.type == EventType.MouseDown) { GUI.FocusControl(name); GUI.changed = true; }
         }
         // A 30-unit square that flips the bool when clicked and shows a tick while it is on.

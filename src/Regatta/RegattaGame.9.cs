@@ -465,14 +465,15 @@ public sealed partial class RegattaGame {
         x += 30f;
         Heading(x, y + 16f, 360f, 46f, "Shooting range", 31, Gold, TextAnchor.MiddleCenter);
         Text(x, y + 61f, 360f, 25f, "Saved here only. Race rules stay the same.", 15, Mist, TextAnchor.MiddleCenter, true);
-        fl(0, "Shot speed", ref draft.Speed, 20f, 90f, 1f, " m/s", ref x);
-        fl(1, "Visible diameter", ref draft.Size, 0.2f, 0.8f, 0.01f, " m", ref x);
-        fl(2, "Trail length", ref draft.Trail, 0.02f, 0.4f, 0.01f, " s", ref x);
-        fl(3, "Cooldown on hit", ref draft.Reload, 1.2f, 5f, StickDeadZone, " s", ref x);
-        fl(4, "Shooter kick", ref draft.Kick, 0f, 12f, StickDeadZone, " m/s", ref x);
-        fl(5, "Camera kick", ref draft.CameraKick, 0f, 1f, 0.01f, "", ref x);
-        fl(6, "Target knockback", ref draft.Launch, 2f, 22f, 0.5f, " m/s", ref x);
-        fl(7, "Target distance", ref draft.Distance, 9f, 21f, 1f, " m", ref x);
+        Origin at = new Origin { x = x, y = y };
+        Slider(0, "Shot speed", ref draft.Speed, 20f, 90f, 1f, " m/s", ref at);
+        Slider(1, "Visible diameter", ref draft.Size, 0.2f, 0.8f, 0.01f, " m", ref at);
+        Slider(2, "Trail length", ref draft.Trail, 0.02f, 0.4f, 0.01f, " s", ref at);
+        Slider(3, "Cooldown on hit", ref draft.Reload, 1.2f, 5f, StickDeadZone, " s", ref at);
+        Slider(4, "Shooter kick", ref draft.Kick, 0f, 12f, StickDeadZone, " m/s", ref at);
+        Slider(5, "Camera kick", ref draft.CameraKick, 0f, 1f, 0.01f, "", ref at);
+        Slider(6, "Target knockback", ref draft.Launch, 2f, 22f, 0.5f, " m/s", ref at);
+        Slider(7, "Target distance", ref draft.Distance, 9f, 21f, 1f, " m", ref at);
         if (Button(x, y + 520f, 174f, "Defaults")) { draft = new RangeSettings(); copyNotice = null; }
         if (Button(x + 186f, y + 520f, 174f, "Copy settings")) {
             // Writes each value in invariant culture with at most two decimals, so the text reads

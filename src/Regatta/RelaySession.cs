@@ -193,7 +193,7 @@ namespace Regatta
             Game.Poll(race, commands);
         }
 
-        public void Send(Race race, Command command)
+        public void Send(Race race, Command command = default)
         {
             // The lobby is locked only for matched rooms, and only by the host once the race has
             // left the lobby and no join is in progress.

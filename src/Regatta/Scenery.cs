@@ -2231,7 +2231,7 @@ namespace Regatta
             Landmark(rock, origin + new Vector3(10f * side, -4f, 13f), 20f, 44 + seed * 23);
             // seed % 5 chooses the centrepiece: 0 gives the skull, 2 the arch, and anything else a
             // cottage. Seed 20 gives a skull, 21 a cottage, 22 an arch.
-            var focal = seed % 5 switch { 0 => skull, 2 => arch, _ => hut };
+            var focal = (seed % 5) switch { 0 => skull, 2 => arch, _ => hut };
             var anchor = origin + new Vector3(3f * side, 2.4f, 1f);
             if (focal == hut)
             {
