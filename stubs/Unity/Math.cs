@@ -563,7 +563,7 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-        /// <summary>Slab test; distance is negative when the origin lies inside.</summary>
+        /// <summary>Slab test; distance is the entry point, negative when the origin lies inside.</summary>
         public bool IntersectRay(Ray ray, out float distance)
         {
             float near = float.NegativeInfinity, far = float.PositiveInfinity;
@@ -576,7 +576,7 @@ namespace UnityEngine
                 near = MathF.Max(near, a); far = MathF.Min(far, b);
             }
             if (near > far || far < 0) { distance = 0; return false; }
-            distance = near < 0 ? -far : near;
+            distance = near;
             return true;
         }
     }

@@ -378,12 +378,12 @@ namespace UnityEngine
     public static class Resources
     {
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
-        /// <summary>No asset files ship with the stand-in; a load gives a blank asset of the asked type.</summary>
+        /// <summary>No asset files ship with the stand-in; a load gives a blank asset of the asked type (a texture 512 × 512).</summary>
         public static T Load<T>(string path) where T : Object
         {
             if (!loaded.TryGetValue(path, out var o))
             {
-                o = typeof(T) == typeof(Texture2D) ? new Texture2D(1, 1) : typeof(T) == typeof(Font) ? new Font(path) : (Object)Activator.CreateInstance(typeof(T), true);
+                o = typeof(T) == typeof(Texture2D) ? new Texture2D(512, 512) : typeof(T) == typeof(Font) ? new Font(path) : (Object)Activator.CreateInstance(typeof(T), true);
                 o.name = Path.GetFileName(path);
                 loaded[path] = o;
             }

@@ -29,7 +29,8 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] verts = new Vector3[0];
-        int[] tris = new int[0];
+        List<int[]> subs = new List<int[]> { new int[0] };
+        int[] tris { get => subs.SelectMany(x => x).ToArray(); set => subs = new List<int[]> { value ?? new int[0] }; }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = value ?? new Vector3[0]; RecalculateBounds(); } }
         public int[] triangles { get => (int[])tris.Clone(); set => tris = value ?? new int[0]; }
         public Vector3[] normals { get; set; } = new Vector3[0];
@@ -40,18 +41,18 @@ namespace UnityEngine
         public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
         public Bounds bounds { get; set; }
         public int vertexCount => verts.Length;
-        public int subMeshCount { get; set; } = 1;
+        public int subMeshCount { get => subs.Count; set { while (subs.Count < value) subs.Add(new int[0]); if (value < subs.Count) subs.RemoveRange(value, subs.Count - value); } }
         public IndexFormat indexFormat { get; set; }
         public bool isReadable => true;
         public void Clear() { verts = new Vector3[0]; tris = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetTriangles(List<int> t, int submesh, bool calculateBounds = true) => tris = t.ToArray();
-        public void SetTriangles(int[] t, int submesh, bool calculateBounds = true) => tris = t;
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => tris = indices;
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => tris = indices.ToArray();
-        public int[] GetTriangles(int submesh) => triangles;
+        public void SetTriangles(List<int> t, int submesh, bool calculateBounds = true) => SetTriangles(t.ToArray(), submesh);
+        public void SetTriangles(int[] t, int submesh, bool calculateBounds = true) { subMeshCount = Math.Max(subMeshCount, submesh + 1); subs[submesh] = (int[])t.Clone(); }
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
+        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetTriangles(indices.ToArray(), submesh);
+        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetColors(List<Color32> c) => colors32 = c.ToArray();
         public void SetColors(Color[] c) => colors = c;
@@ -62,6 +63,7 @@ namespace UnityEngine
         public void RecalculateNormals()
         {
             var n = new Vector3[verts.Length];
+            int[] tris = this.tris;
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {
                 Vector3 face = Vector3.Cross(verts[tris[i + 1]] - verts[tris[i]], verts[tris[i + 2]] - verts[tris[i]]);
@@ -627,7 +629,8 @@ namespace UnityEngine.Rendering
     public class RenderPipelineAsset : ScriptableObject { }
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; }
+        /// <summary>The project renders with URP, so a default URP asset is set.</summary>
+        public static RenderPipelineAsset defaultRenderPipeline { get; set; } = new Universal.UniversalRenderPipelineAsset();
         public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline ?? defaultRenderPipeline;
     }
     public class VolumeProfile : ScriptableObject { }
