@@ -316,7 +316,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal readonly List<Coroutine> routines = new List<Coroutine>();
+        internal List<Coroutine> routines = new List<Coroutine>();
         public bool useGUILayout { get; set; } = true;
 
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
@@ -367,7 +367,7 @@ namespace UnityEngine
         internal override Component Duplicate()
         {
             var copy = (MonoBehaviour)base.Duplicate();
-            typeof(MonoBehaviour).GetField(nameof(routines), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, new List<Coroutine>());
+            copy.routines = new List<Coroutine>();
             return copy;
         }
     }

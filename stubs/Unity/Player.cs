@@ -112,13 +112,6 @@ namespace UnityEngine
             foreach (var g in objects.ToList()) if (g && g.transform.parent == null) DestroyNow(g);
             PlayerPrefs.Save();
         }
-
-        /// <summary>Sends OnApplicationFocus/OnApplicationPause as the player does when the window changes.</summary>
-        public static void Focus(bool focus)
-        {
-            Application.isFocused = focus;
-            foreach (var b in Running()) b.Invoke("OnApplicationFocus", focus);
-        }
     }
 
     public static class Time
@@ -254,8 +247,6 @@ namespace UnityEngine
             foreach (var kv in values) o[kv.Key] = kv.Value?.DeepClone();
             System.IO.File.WriteAllText(File, o.ToJsonString());
         }
-        /// <summary>Forgets the loaded values so the next read comes from the file of the current persistentDataPath.</summary>
-        public static void Reload() => values = null;
     }
 
     /// <summary>JSON over public and [SerializeField] fields, as Unity's serializer sees them.</summary>
