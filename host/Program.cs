@@ -22,6 +22,7 @@ static class Program
     static int waitFrames;
     static Action release;
     static string page = "";
+    static bool boatScene;
 
     static int Main(string[] args)
     {
@@ -33,7 +34,8 @@ static class Program
         Directory.CreateDirectory(Application.dataPath);
         new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
 
-        if (scene == "boat") BoatScene.Build(); else Scenes.Regatta();
+        boatScene = scene == "boat";
+        if (boatScene) BoatScene.Build(); else Scenes.Regatta();
         Player.BeforeFrame += RunScript;
         var clock = Stopwatch.StartNew();
         for (long frame = 1; ; frame++)
@@ -130,6 +132,7 @@ static class Program
             case "wait": waitUntil = Time.realtimeSinceStartup + F(rest); break;
             case "frames": waitFrames = int.Parse(rest); break;
             case "screen": ShowPage(true); break;
+            case "status": Console.WriteLine(boatScene ? BoatScene.Status() : "host: status is for --scene boat"); break;
             case "quit": Application.Quit(); break;
             default: Console.WriteLine("host: unknown command \"" + line + "\""); break;
         }

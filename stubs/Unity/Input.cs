@@ -324,6 +324,18 @@ namespace UnityEngine.InputSystem
     }
 
     public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+
+    /// <summary>Holder for a PlayerInput's action set; the prototype turns it off and feeds its boat directly.</summary>
+    public class PlayerInput : MonoBehaviour { }
+
+    /// <summary>The value an action message carries to an On{Action} method.</summary>
+    public class InputValue
+    {
+        readonly object value;
+        public InputValue(object value) { this.value = value; }
+        public TValue Get<TValue>() where TValue : struct => value is TValue v ? v : default;
+        public bool isPressed => value is float f ? f >= 0.5f : value is bool b && b;
+    }
 }
 
 namespace UnityEngine.InputSystem.Controls

@@ -27,7 +27,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        /// <summary>The body this collider moves with; a CharacterController moves on its own.</summary>
+        public Rigidbody attachedRigidbody => this is CharacterController ? null : GetComponentInParent<Rigidbody>();
         internal virtual Bounds Local => new Bounds(Vector3.zero, Vector3.one);
         public Bounds bounds
         {
@@ -256,8 +257,9 @@ namespace UnityEngine
                     now.Add((a, b));
                     if (!touching.Contains((a, b))) { Tell(a, "OnTriggerEnter", b); Tell(b, "OnTriggerEnter", a); }
                 }
+            // As in Unity, a collider turned off or deactivated inside a trigger gets no exit.
             foreach (var (a, b) in touching.Where(p => !now.Contains(p)).ToList())
-                if (a && b) { Tell(a, "OnTriggerExit", b); Tell(b, "OnTriggerExit", a); }
+                if (colliders.Contains(a) && colliders.Contains(b)) { Tell(a, "OnTriggerExit", b); Tell(b, "OnTriggerExit", a); }
             touching.Clear();
             touching.UnionWith(now);
         }

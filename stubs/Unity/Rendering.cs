@@ -395,6 +395,9 @@ namespace UnityEngine
         public Vector3 GetPosition(int i) => points[i];
     }
 
+    /// <summary>A UI canvas: shown while enabled; nothing is drawn here.</summary>
+    public sealed class Canvas : Behaviour { }
+
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;

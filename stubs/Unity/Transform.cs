@@ -136,4 +136,7 @@ namespace UnityEngine
         public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
     }
+
+    /// <summary>A UI element's transform; placed like any other here.</summary>
+    public sealed class RectTransform : Transform { }
 }
