@@ -105,12 +105,9 @@ public sealed partial class RegattaGame {
             c.Move = new Planar(Mathf.Clamp(move.x, -1f, 1f), Mathf.Clamp(move.y, -1f, 1f));
         }
         c.Yaw = yaw * Mathf.Deg2Rad;
-        // The per-frame action bits are cleared and rebuilt from this frame's input, then the
-        // touch buttons' bits are merged in.
-        c.Keys &= ~(ActionKey.Use | ActionKey.Boost | ActionKey.Jump | ActionKey.Dive |
-            ActionKey.Patch | ActionKey.HoldUse | ActionKey.Sprint | ActionKey.Clap |
-            ActionKey.Tag | ActionKey.Grapple | ActionKey.Recall | ActionKey.Item |
-            ActionKey.Discard | ActionKey.Taunt | ActionKey.Bail);
+        // The held bits are cleared and rebuilt from this frame's input, then the touch buttons'
+        // bits are merged in. Taps stay until a tick has taken them (ClearEdges).
+        c.Keys &= ~ActionKey.Continuous;
         c.Keys |= touchKeys;
         if (focusing) {
             c.Keys |= ActionKey.Focus;
