@@ -59,7 +59,7 @@ static class Program
     /// <summary>Prints the drawn text when the page's words (numbers aside) change, or always when asked.</summary>
     static void ShowPage(bool always)
     {
-        var texts = GUI.LastDrawn.Where(d => d.Kind != "image" && d.Text.Trim().Length > 0).Select(d => d.ToString()).ToList();
+        var texts = GUI.LastDrawn.Where(d => d.Kind != "image" && (d.Kind == "field" || d.Text.Trim().Length > 0)).Select(d => d.ToString()).ToList();
         string words = Regex.Replace(string.Join("\n", texts.Where(t => !t.StartsWith("[slider"))), @"[0-9]", "");
         if (!always && words == page) return;
         page = words;
@@ -143,7 +143,7 @@ static class Program
     static void Click(string text)
     {
         var drawn = GUI.LastDrawn.Where(d => d.Kind != "image").ToList();
-        var hit = drawn.FirstOrDefault(d => d.Text.Trim().Equals(text, StringComparison.OrdinalIgnoreCase));
+        var hit = drawn.FirstOrDefault(d => d.Text.Trim().Equals(text, StringComparison.OrdinalIgnoreCase) || d.ToString().Equals(text, StringComparison.OrdinalIgnoreCase));
         if (hit.Text == null) hit = drawn.FirstOrDefault(d => d.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
         if (hit.Text == null) { Console.WriteLine("host: nothing drawn reads \"" + text + "\""); return; }
         var at = new Vector2(hit.Screen.center.x, Screen.height - hit.Screen.center.y);

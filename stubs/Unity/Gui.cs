@@ -149,7 +149,13 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        public static string systemCopyBuffer { get; set; } = "";
+        // The machine's clipboard, shared by every running copy: a file in the temp folder.
+        static readonly string clipboard = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "clipboard.txt");
+        public static string systemCopyBuffer
+        {
+            get => System.IO.File.Exists(clipboard) ? System.IO.File.ReadAllText(clipboard) : "";
+            set => System.IO.File.WriteAllText(clipboard, value ?? "");
+        }
         public static int hotControl { get; set; }
         public static int keyboardControl { get => GUI.focusedId; set => GUI.focusedId = value; }
         public static int GetControlID(FocusType focus) => ++GUI.controlId;
@@ -248,8 +254,8 @@ namespace UnityEngine
                     layout.Clear();
                     b.Message("OnGUI");
                 }
-                if (e.type == EventType.KeyDown) { typed = ""; backspace = false; }
             }
+            typed = ""; backspace = false;
             if (!down) pressedId = 0;
             LastDrawn = drawing;
             Event.current = new Event { type = EventType.Layout, screenMouse = mouse };
