@@ -1,0 +1,55 @@
+using System.Diagnostics;
+using System.Threading;
+using Xunit;
+
+namespace Regatta.Tests
+{
+    public class LanTests
+    {
+        readonly Race hostRace = new Race(), guestRace = new Race();
+        readonly Command[] hostInputs = new Command[8], guestInputs = new Command[8];
+
+        bool Until(Lan host, Lan guest, System.Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.ElapsedMilliseconds < 15000)
+            {
+                host?.Poll(hostRace, hostInputs); host?.Send(hostRace, default);
+                guest.Poll(guestRace, guestInputs); guest.Send(guestRace, default);
+                Thread.Sleep(16);
+            }
+            return done();
+        }
+
+        [Fact]
+        public void StartAndFinishReachHostAndGuest()
+        {
+            using var host = new Lan { PlayerName = "Anne" };
+            using var guest = new Lan { PlayerName = "Bo" };
+            host.Host();
+            Assert.Null(host.Error);
+            guest.Join("127.0.0.1");
+            Assert.True(Until(host, guest, () => guest.Local == 1 && host.Human(1)), guest.Error ?? "guest not seated");
+            Assert.Equal("Bo", host.Name(1));
+
+            hostRace.Party.Begin(hostRace);
+            Assert.True(Until(host, guest, () => !guestRace.Lobby && guestRace.Round == hostRace.Round), "start did not reach the guest");
+
+            for (int step = 0; step < 60000 && !hostRace.Done; step++) hostRace.Step(hostInputs);
+            Assert.True(hostRace.Done);
+            Assert.True(Until(host, guest, () => guestRace.Done), "finish did not reach the guest");
+            for (int i = 0; i < 4; i++) Assert.Equal(hostRace.Ships[i].Finish, guestRace.Ships[i].Finish);
+        }
+
+        [Fact]
+        public void JoinWithoutHostOrAddressFails()
+        {
+            using var guest = new Lan();
+            guest.Join("not an address");
+            Assert.Equal("Enter the host's IPv4 address.", guest.Error);
+            guest.Join("127.0.0.1");
+            Assert.True(Until(null, guest, () => guest.Error != null));
+            Assert.Equal(-1, guest.Local);
+        }
+    }
+}
