@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 
 namespace Regatta.Tests
@@ -20,6 +22,91 @@ namespace Regatta.Tests
         {
             for (int i = 0; i < count; i++) Player.Frame(1f / 60);
             return GUI.LastDrawn.Select(d => d.Text).ToArray();
+        }
+
+        /// <summary>Clicks the drawn text as the host's click does, then lets the game take it.</summary>
+        static string[] Click(string text)
+        {
+            var hit = GUI.LastDrawn.First(d => d.Kind != "image" && d.Text.Trim() == text);
+            var at = new Vector2(hit.Screen.center.x, Screen.height - hit.Screen.center.y);
+            Mouse mouse = Mouse.current ?? InputSystem.AddDevice<Mouse>();
+            mouse.Point(at, true);
+            Frames(1);
+            mouse.Point(at, false);
+            return Frames(2);
+        }
+
+        static string[] FramesUntil(string text, int most)
+        {
+            string[] drawn = Frames(1);
+            for (int i = 0; i < most && !drawn.Contains(text); i++) drawn = Frames(1);
+            Assert.Contains(text, drawn);
+            return drawn;
+        }
+
+        /// <summary>Presses the key for one frame, as the host's press does.</summary>
+        static string[] Tap(Key key)
+        {
+            Keyboard keyboard = Keyboard.current ?? InputSystem.AddDevice<Keyboard>();
+            InputSystem.QueueStateEvent(keyboard, new KeyboardState(key));
+            Frames(1);
+            InputSystem.QueueStateEvent(keyboard, new KeyboardState());
+            return Frames(2);
+        }
+
+        [Fact]
+        public void PlaytestLogNotesFaultsAndErases()
+        {
+            var game = Scenes.Regatta();
+            Frames(5);
+            Click("Playtest log");
+            Click("Local report   Off");
+            Debug.LogError("test fault");
+            string report = Path.Combine(Application.persistentDataPath, "playtest.txt");
+            Assert.Contains("Error", File.ReadAllText(report));
+            Assert.Contains("Report erased. Recording is off.", Click("Erase report"));
+            Assert.False(File.Exists(report));
+            Object.Destroy(game.gameObject);
+            Frames(1);
+        }
+
+        [Fact]
+        public void ShootingRangeSettingsAreCopiedAndSaved()
+        {
+            var game = Scenes.Regatta();
+            Frames(5);
+            Click("Shooting range");
+            Assert.Contains("Defaults", Tap(Key.Tab));
+            Assert.Contains("Copied and saved to RangeSettings.json", Click("Copy settings"));
+            string saved = File.ReadAllText(Path.Combine(Application.persistentDataPath, "RangeSettings.json"));
+            Assert.Equal(saved, GUIUtility.systemCopyBuffer);
+            Assert.Contains("Speed", saved);
+            Assert.DoesNotContain("Defaults", Click("Apply & try   (Tab)"));
+            Object.Destroy(game.gameObject);
+            Frames(1);
+        }
+
+        [Fact]
+        public void SoloRaceEndsWithGoldThatTheOutfitterKeeps()
+        {
+            var game = Scenes.Regatta();
+            Frames(5);
+            Click("Solo play");
+            Click("Start Race");
+            FramesUntil("GO!", 600);
+            Assert.Contains("Restart   (R)", Tap(Key.Escape));
+            Click("Resume");
+            FramesUntil("Race results", 12000);
+            Click("Main menu");
+            Assert.Contains("Need 70 more gold", Click("Outfitter"));
+            Object.Destroy(game.gameObject);
+            Frames(1);
+
+            game = Scenes.Regatta();
+            Frames(5);
+            Assert.Contains("Need 70 more gold", Click("Outfitter"));
+            Object.Destroy(game.gameObject);
+            Frames(1);
         }
 
         [Fact]
