@@ -1,7 +1,7 @@
 // The host example: does the engine's part for the game. It builds the scene, runs frames at 60 a
 // second, keeps PlayerPrefs under --data, reads a script from standard input and prints log lines
 // and the drawn text whenever the page changes.
-//   dotnet run --project host -- [--scene regatta|boat] [--data DIR] [game args such as -raceCheck]
+//   dotnet run --project host -- [--scene regatta|boat] [--data DIR] [--touch] [game args such as -raceCheck]
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -32,6 +32,7 @@ static class Program
         Application.persistentDataPath = data;
         Application.dataPath = Path.Combine(data, "Regatta_Data");
         Directory.CreateDirectory(Application.dataPath);
+        if (args.Contains("--touch")) Application.platform = RuntimePlatform.Android;
         new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
 
         boatScene = scene == "boat";

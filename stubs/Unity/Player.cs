@@ -157,8 +157,8 @@ namespace UnityEngine
         public static string persistentDataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, ".data");
         public static string temporaryCachePath => Path.GetTempPath();
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static bool isMobilePlatform => false;
+        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static bool isEditor => false;
         public static bool isPlaying => true;
         public static bool isFocused { get; internal set; } = true;
