@@ -24,6 +24,14 @@ namespace Regatta.Tests
             return GUI.LastDrawn.Select(d => d.Text).ToArray();
         }
 
+        /// <summary>Builds the scene, lets the title page draw, plays on it and takes the scene down again.</summary>
+        static void OnTitlePage(System.Action<string[]> play)
+        {
+            var game = Scenes.Regatta();
+            try { play(Frames(5)); }
+            finally { Object.Destroy(game.gameObject); Frames(1); }
+        }
+
         /// <summary>Clicks the drawn text as the host's click does, then lets the game take it.</summary>
         static string[] Click(string text)
         {
@@ -57,67 +65,58 @@ namespace Regatta.Tests
         [Fact]
         public void PlaytestLogNotesFaultsAndErases()
         {
-            var game = Scenes.Regatta();
-            Frames(5);
-            Click("Playtest log");
-            Click("Local report   Off");
-            Debug.LogError("test fault");
-            string report = Path.Combine(Application.persistentDataPath, "playtest.txt");
-            Assert.Contains("Error", File.ReadAllText(report));
-            Assert.Contains("Report erased. Recording is off.", Click("Erase report"));
-            Assert.False(File.Exists(report));
-            Object.Destroy(game.gameObject);
-            Frames(1);
+            OnTitlePage(_ =>
+            {
+                Click("Playtest log");
+                Click("Local report   Off");
+                Debug.LogError("test fault");
+                string report = Path.Combine(Application.persistentDataPath, "playtest.txt");
+                Assert.Contains("Error", File.ReadAllText(report));
+                Assert.Contains("Report erased. Recording is off.", Click("Erase report"));
+                Assert.False(File.Exists(report));
+            });
         }
 
         [Fact]
         public void ShootingRangeSettingsAreCopiedAndSaved()
         {
-            var game = Scenes.Regatta();
-            Frames(5);
-            Click("Shooting range");
-            Assert.Contains("Defaults", Tap(Key.Tab));
-            Assert.Contains("Copied and saved to RangeSettings.json", Click("Copy settings"));
-            string saved = File.ReadAllText(Path.Combine(Application.persistentDataPath, "RangeSettings.json"));
-            Assert.Equal(saved, GUIUtility.systemCopyBuffer);
-            Assert.Contains("Speed", saved);
-            Assert.DoesNotContain("Defaults", Click("Apply & try   (Tab)"));
-            Object.Destroy(game.gameObject);
-            Frames(1);
+            OnTitlePage(_ =>
+            {
+                Click("Shooting range");
+                Assert.Contains("Defaults", Tap(Key.Tab));
+                Assert.Contains("Copied and saved to RangeSettings.json", Click("Copy settings"));
+                string saved = File.ReadAllText(Path.Combine(Application.persistentDataPath, "RangeSettings.json"));
+                Assert.Equal(saved, GUIUtility.systemCopyBuffer);
+                Assert.Contains("Speed", saved);
+                Assert.DoesNotContain("Defaults", Click("Apply & try   (Tab)"));
+            });
         }
 
         [Fact]
         public void SoloRaceEndsWithGoldThatTheOutfitterKeeps()
         {
-            var game = Scenes.Regatta();
-            Frames(5);
-            Click("Solo play");
-            Click("Start Race");
-            FramesUntil("GO!", 600);
-            Assert.Contains("Restart   (R)", Tap(Key.Escape));
-            Click("Resume");
-            FramesUntil("Race results", 12000);
-            Click("Main menu");
-            Assert.Contains("Need 70 more gold", Click("Outfitter"));
-            Object.Destroy(game.gameObject);
-            Frames(1);
-
-            game = Scenes.Regatta();
-            Frames(5);
-            Assert.Contains("Need 70 more gold", Click("Outfitter"));
-            Object.Destroy(game.gameObject);
-            Frames(1);
+            OnTitlePage(_ =>
+            {
+                Click("Solo play");
+                Click("Start Race");
+                FramesUntil("GO!", 600);
+                Assert.Contains("Restart   (R)", Tap(Key.Escape));
+                Click("Resume");
+                FramesUntil("Race results", 12000);
+                Click("Main menu");
+                Assert.Contains("Need 70 more gold", Click("Outfitter"));
+            });
+            OnTitlePage(_ => Assert.Contains("Need 70 more gold", Click("Outfitter")));
         }
 
         [Fact]
         public void TitlePageShowsItsButtons()
         {
-            var game = Scenes.Regatta();
-            string[] drawn = Frames(5);
-            foreach (string button in new[] { "Solo play", "Multiplayer", "Outfitter", "How to play", "Playtest log", "Shooting range", "Settings", "Quit" })
-                Assert.Contains(button, drawn);
-            Object.Destroy(game.gameObject);
-            Frames(1);
+            OnTitlePage(drawn =>
+            {
+                foreach (string button in new[] { "Solo play", "Multiplayer", "Outfitter", "How to play", "Playtest log", "Shooting range", "Settings", "Quit" })
+                    Assert.Contains(button, drawn);
+            });
         }
     }
 }
