@@ -23,7 +23,6 @@ namespace UnityEngine
         string nameField = "";
         public virtual string name { get => nameField; set => nameField = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override string ToString() => name;
 
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
@@ -38,7 +37,6 @@ namespace UnityEngine
         public override int GetHashCode() => id;
 
         public static void Destroy(Object o, float delay = 0) { if (o) Player.Destroy(o, delay); }
-        public static void DestroyImmediate(Object o) { if (o) Player.DestroyNow(o); }
         public static void DontDestroyOnLoad(Object o) { }
 
         internal virtual void OnDestroyed() { }
@@ -73,13 +71,9 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T FindFirstObjectByType<T>() where T : Object => Player.Live<T>().FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => Player.Live<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => Player.Live<T>().FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => Player.Live<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object =>
             Player.Live<T>(inactive == FindObjectsInactive.Include).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => Player.Live<T>().ToArray();
     }
 
     public sealed class GameObject : Object
@@ -88,7 +82,6 @@ namespace UnityEngine
         bool active = true;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
         public Transform transform { get; }
         public GameObject gameObject => this;
 
@@ -170,9 +163,6 @@ namespace UnityEngine
 
         public static GameObject Find(string name) =>
             Player.objects.FirstOrDefault(g => g && g.name == name && g.activeInHierarchy);
-        public static GameObject FindWithTag(string tag) =>
-            Player.objects.FirstOrDefault(g => g && g.tag == tag && g.activeInHierarchy);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -362,8 +352,6 @@ namespace UnityEngine
         public void StopAllCoroutines() { foreach (var c in routines.ToList()) StopCoroutine(c); }
         public void Invoke(string method, float delay) => StartCoroutine(Delayed(method, delay));
         IEnumerator Delayed(string method, float delay) { yield return new WaitForSeconds(delay); Invoke(method, null); }
-        public void CancelInvoke() { }
-        public static void print(object message) => Debug.Log(message);
         internal override Component Duplicate()
         {
             var copy = (MonoBehaviour)base.Duplicate();
@@ -374,29 +362,9 @@ namespace UnityEngine
 
     public class UnityException : Exception { public UnityException() { } public UnityException(string message) : base(message) { } }
     public class YieldInstruction { }
-    public class CustomYieldInstruction : IEnumerator
-    {
-        public virtual bool keepWaiting => false;
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForSecondsRealtime : YieldInstruction { internal float seconds; public WaitForSecondsRealtime(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> done;
-        public WaitUntil(Func<bool> done) { this.done = done; }
-        public override bool keepWaiting => !done();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> waiting;
-        public WaitWhile(Func<bool> waiting) { this.waiting = waiting; }
-        public override bool keepWaiting => waiting();
-    }
 
     /// <summary>A running coroutine: a stack of nested enumerators and what the top one waits for.</summary>
     public sealed class Coroutine : YieldInstruction
@@ -448,20 +416,10 @@ namespace UnityEngine
         public RequireComponent(Type a, Type b, Type c) { m_Type0 = a; m_Type1 = b; m_Type2 = c; }
     }
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class MinAttribute : Attribute { public MinAttribute(float min) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute(float height = 8) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute(int min = 3, int max = 3) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menu) { } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName { get; set; } public string menuName { get; set; } public int order { get; set; } }
     [AttributeUsage(AttributeTargets.Method)] public sealed class ContextMenu : Attribute { public ContextMenu(string item) { } }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute { }
 
     public class ScriptableObject : Object
     {

@@ -13,7 +13,6 @@ namespace UnityEngine
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum TextClipping { Overflow, Clip, Ellipsis }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
     public enum FocusType { Passive, Keyboard }
 
@@ -22,7 +21,6 @@ namespace UnityEngine
         public static Event current { get; internal set; } = new Event();
         internal Vector2 screenMouse;
         public EventType type { get; set; } = EventType.Layout;
-        public EventType rawType => type;
         public Vector2 mousePosition
         {
             get => GUI.ToGui(screenMouse);
@@ -30,14 +28,9 @@ namespace UnityEngine
         }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; } = 1;
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public bool shift { get; set; }
-        public bool control { get; set; }
-        public bool alt { get; set; }
-        public bool isMouse => type <= EventType.MouseDrag;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public void Use() => type = EventType.Used;
     }
 
@@ -65,7 +58,7 @@ namespace UnityEngine
         public int vertical => top + bottom;
     }
 
-    public sealed class GUIStyleState { public Color textColor = Color.white; public Texture2D background; public Texture2D[] scaledBackgrounds; }
+    public sealed class GUIStyleState { public Color textColor = Color.white; public Texture2D background; }
 
     public sealed class GUIStyle
     {
@@ -78,23 +71,15 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
         public TextClipping clipping { get; set; }
-        public ImagePosition imagePosition { get; set; }
         public Vector2 contentOffset { get; set; }
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
-        public RectOffset border { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState focused { get; set; } = new GUIStyleState();
-        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
         public float lineHeight => (fontSize > 0 ? fontSize : 13) * 1.15f;
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -115,13 +100,6 @@ namespace UnityEngine
             float widest = text.Split('\n').Max(l => l.Length) * size * (fontStyle == FontStyle.Bold ? 0.58f : 0.54f);
             return new Vector2(widest + padding.horizontal, text.Split('\n').Length * lineHeight + padding.vertical);
         }
-        public float CalcHeight(GUIContent content, float width)
-        {
-            Vector2 s = CalcSize(content);
-            int lines = wordWrap && width > 0 ? Mathf.Max(1, Mathf.CeilToInt(s.x / width)) : 1;
-            return lines * s.y;
-        }
-        public void CalcMinMaxWidth(GUIContent content, out float min, out float max) { min = max = CalcSize(content).x; }
     }
 
     public sealed class GUISkin : ScriptableObject
@@ -130,7 +108,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", fontSize = 13, wordWrap = true };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", fontSize = 13, alignment = TextAnchor.MiddleCenter };
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield", fontSize = 13 };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", fontSize = 13, wordWrap = true };
         public GUIStyle box { get; set; } = new GUIStyle { name = "box", fontSize = 13, alignment = TextAnchor.UpperCenter };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle", fontSize = 13 };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window", fontSize = 13 };
@@ -156,8 +133,6 @@ namespace UnityEngine
             get => System.IO.File.Exists(clipboard) ? System.IO.File.ReadAllText(clipboard) : "";
             set => System.IO.File.WriteAllText(clipboard, value ?? "");
         }
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get => GUI.focusedId; set => GUI.focusedId = value; }
         public static int GetControlID(FocusType focus) => ++GUI.controlId;
         public static int GetControlID(int hint, FocusType focus) => ++GUI.controlId;
         public static void RotateAroundPivot(float angle, Vector2 pivot)
@@ -165,14 +140,6 @@ namespace UnityEngine
             Matrix4x4 m = Matrix4x4.TRS(pivot, Quaternion.Euler(0, 0, angle), Vector3.one) * Matrix4x4.TRS(-pivot, Quaternion.identity, Vector3.one);
             GUI.matrix = m * GUI.matrix;
         }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot)
-        {
-            Matrix4x4 m = Matrix4x4.TRS(pivot, Quaternion.identity, new Vector3(scale.x, scale.y, 1)) * Matrix4x4.TRS(-pivot, Quaternion.identity, Vector3.one);
-            GUI.matrix = m * GUI.matrix;
-        }
-        public static Vector2 GUIToScreenPoint(Vector2 p) => GUI.matrix.MultiplyPoint3x4(p);
-        public static Vector2 ScreenToGUIPoint(Vector2 p) => GUI.ToGui(p);
-        public static void ExitGUI() { }
     }
 
     public static class GUI
@@ -190,7 +157,6 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get => matrixField; set => matrixField = value; }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
@@ -295,7 +261,6 @@ namespace UnityEngine
             }
             return false;
         }
-        public static bool RepeatButton(Rect r, string text) => Button(r, text);
         public static bool Toggle(Rect r, bool value, string text) => Button(r, text) ? !value : value;
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Button(r, text, style) ? !value : value;
 
@@ -323,8 +288,6 @@ namespace UnityEngine
             }
             return text;
         }
-        public static string TextArea(Rect r, string text) => TextField(r, text);
-        public static string PasswordField(Rect r, string text, char mask) => TextField(r, text);
 
         public static float HorizontalSlider(Rect r, float value, float min, float max) => HorizontalSlider(r, value, min, max, skin.horizontalSlider, skin.horizontalSliderThumb);
         public static float HorizontalSlider(Rect r, float value, float min, float max, GUIStyle slider, GUIStyle thumb)
@@ -360,12 +323,6 @@ namespace UnityEngine
             focusedName = name ?? "";
             focusedId = string.IsNullOrEmpty(name) ? 0 : names.FirstOrDefault(kv => kv.Value == name).Key;
         }
-        public static void BeginGroup(Rect r) { layout.Push(matrixField); matrixField = matrixField * Matrix4x4.Translate(new Vector3(r.x, r.y, 0)); }
-        public static void EndGroup() { if (layout.Count > 0) matrixField = layout.Pop(); }
-        public static void BeginClip(Rect r) => BeginGroup(r);
-        public static void EndClip() => EndGroup();
-        public static void Window(int id, Rect r, GUI.WindowFunction f, string title) { Record("label", title, r); BeginGroup(r); f(id); EndGroup(); }
-        public delegate void WindowFunction(int id);
 
         internal static readonly Stack<Matrix4x4> layout = new Stack<Matrix4x4>();
     }
@@ -388,8 +345,6 @@ namespace UnityEngine
         }
         public static GUILayoutOption Width(float w) => new GUILayoutOption(w, 0);
         public static GUILayoutOption Height(float h) => new GUILayoutOption(0, h);
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption(w, 0);
-        public static GUILayoutOption ExpandWidth(bool e) => new GUILayoutOption(0, 0);
         public static void BeginArea(Rect r) { areas.Push((area, y)); area = r; y = 0; }
         public static void BeginArea(Rect r, GUIStyle style) => BeginArea(r);
         public static void BeginArea(Rect r, string text, GUIStyle style) => BeginArea(r);
@@ -397,11 +352,7 @@ namespace UnityEngine
         public static void BeginVertical(params GUILayoutOption[] o) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] o) { }
         public static void BeginVertical(string style, params GUILayoutOption[] o) { }
-        public static void EndVertical() { }
-        public static void BeginHorizontal(params GUILayoutOption[] o) { }
-        public static void EndHorizontal() { }
         public static void Space(float pixels) => y += pixels;
-        public static void FlexibleSpace() { }
         public static void Label(string text, params GUILayoutOption[] o) => GUI.Label(Next(GUI.skin.label, new GUIContent(text), o), text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => GUI.Label(Next(style, new GUIContent(text), o), text, style);
         public static void Box(string text, params GUILayoutOption[] o) => GUI.Box(Next(GUI.skin.box, new GUIContent(text), o), text);

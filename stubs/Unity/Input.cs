@@ -16,7 +16,6 @@ namespace UnityEngine.InputSystem
     public class InputDevice
     {
         static int nextId;
-        public int deviceId { get; } = ++nextId;
         public bool added { get; internal set; }
         public bool enabled => added;
         public string name => GetType().Name;
@@ -37,14 +36,12 @@ namespace UnityEngine.InputSystem
 
     public sealed class Keyboard : InputDevice
     {
+        /// <summary>The engine starts with its keyboard and mouse added: the first use of either adds both.</summary>
+        static Keyboard() => InputSystem.Update();
         public static Keyboard current { get; internal set; }
         readonly KeyControl[] keys = Enum.GetValues(typeof(Key)).Cast<Key>().Select(k => new KeyControl(k)).ToArray();
         public KeyControl this[Key key] => keys[(int)key];
         public ButtonControl anyKey { get; } = new ButtonControl();
-        public ButtonControl shiftKey => new AnyOf(leftShiftKey, rightShiftKey);
-        public ButtonControl ctrlKey => new AnyOf(leftCtrlKey, rightCtrlKey);
-        public ButtonControl altKey => new AnyOf(leftAltKey, rightAltKey);
-        public IEnumerable<KeyControl> allKeys => keys.Skip(1);
         internal override void Latch() { foreach (var k in keys) k.Latch(); anyKey.Latch(); }
         internal override void Apply(object state)
         {
@@ -57,17 +54,6 @@ namespace UnityEngine.InputSystem
         public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl tabKey => this[Key.Tab];
-        public KeyControl backquoteKey => this[Key.Backquote];
-        public KeyControl quoteKey => this[Key.Quote];
-        public KeyControl semicolonKey => this[Key.Semicolon];
-        public KeyControl commaKey => this[Key.Comma];
-        public KeyControl periodKey => this[Key.Period];
-        public KeyControl slashKey => this[Key.Slash];
-        public KeyControl backslashKey => this[Key.Backslash];
-        public KeyControl leftBracketKey => this[Key.LeftBracket];
-        public KeyControl rightBracketKey => this[Key.RightBracket];
-        public KeyControl minusKey => this[Key.Minus];
-        public KeyControl equalsKey => this[Key.Equals];
         public KeyControl aKey => this[Key.A];
         public KeyControl bKey => this[Key.B];
         public KeyControl cKey => this[Key.C];
@@ -76,93 +62,25 @@ namespace UnityEngine.InputSystem
         public KeyControl fKey => this[Key.F];
         public KeyControl gKey => this[Key.G];
         public KeyControl hKey => this[Key.H];
-        public KeyControl iKey => this[Key.I];
-        public KeyControl jKey => this[Key.J];
-        public KeyControl kKey => this[Key.K];
-        public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M];
-        public KeyControl nKey => this[Key.N];
-        public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P];
         public KeyControl qKey => this[Key.Q];
         public KeyControl rKey => this[Key.R];
         public KeyControl sKey => this[Key.S];
         public KeyControl tKey => this[Key.T];
-        public KeyControl uKey => this[Key.U];
         public KeyControl vKey => this[Key.V];
         public KeyControl wKey => this[Key.W];
-        public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y];
-        public KeyControl zKey => this[Key.Z];
-        public KeyControl digit1Key => this[Key.Digit1];
-        public KeyControl digit2Key => this[Key.Digit2];
-        public KeyControl digit3Key => this[Key.Digit3];
-        public KeyControl digit4Key => this[Key.Digit4];
-        public KeyControl digit5Key => this[Key.Digit5];
-        public KeyControl digit6Key => this[Key.Digit6];
-        public KeyControl digit7Key => this[Key.Digit7];
-        public KeyControl digit8Key => this[Key.Digit8];
-        public KeyControl digit9Key => this[Key.Digit9];
-        public KeyControl digit0Key => this[Key.Digit0];
         public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
         public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftMetaKey => this[Key.LeftMeta];
-        public KeyControl rightMetaKey => this[Key.RightMeta];
-        public KeyControl contextMenuKey => this[Key.ContextMenu];
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
         public KeyControl rightArrowKey => this[Key.RightArrow];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl pageDownKey => this[Key.PageDown];
-        public KeyControl pageUpKey => this[Key.PageUp];
-        public KeyControl homeKey => this[Key.Home];
-        public KeyControl endKey => this[Key.End];
-        public KeyControl insertKey => this[Key.Insert];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl capsLockKey => this[Key.CapsLock];
-        public KeyControl numLockKey => this[Key.NumLock];
-        public KeyControl printScreenKey => this[Key.PrintScreen];
-        public KeyControl scrollLockKey => this[Key.ScrollLock];
-        public KeyControl pauseKey => this[Key.Pause];
-        public KeyControl numpadEnterKey => this[Key.NumpadEnter];
-        public KeyControl numpadDivideKey => this[Key.NumpadDivide];
-        public KeyControl numpadMultiplyKey => this[Key.NumpadMultiply];
-        public KeyControl numpadPlusKey => this[Key.NumpadPlus];
-        public KeyControl numpadMinusKey => this[Key.NumpadMinus];
-        public KeyControl numpadPeriodKey => this[Key.NumpadPeriod];
-        public KeyControl numpadEqualsKey => this[Key.NumpadEquals];
-        public KeyControl numpad0Key => this[Key.Numpad0];
-        public KeyControl numpad1Key => this[Key.Numpad1];
-        public KeyControl numpad2Key => this[Key.Numpad2];
-        public KeyControl numpad3Key => this[Key.Numpad3];
-        public KeyControl numpad4Key => this[Key.Numpad4];
-        public KeyControl numpad5Key => this[Key.Numpad5];
-        public KeyControl numpad6Key => this[Key.Numpad6];
-        public KeyControl numpad7Key => this[Key.Numpad7];
-        public KeyControl numpad8Key => this[Key.Numpad8];
-        public KeyControl numpad9Key => this[Key.Numpad9];
         public KeyControl f1Key => this[Key.F1];
-        public KeyControl f2Key => this[Key.F2];
-        public KeyControl f3Key => this[Key.F3];
-        public KeyControl f4Key => this[Key.F4];
-        public KeyControl f5Key => this[Key.F5];
-        public KeyControl f6Key => this[Key.F6];
-        public KeyControl f7Key => this[Key.F7];
-        public KeyControl f8Key => this[Key.F8];
-        public KeyControl f9Key => this[Key.F9];
-        public KeyControl f10Key => this[Key.F10];
-        public KeyControl f11Key => this[Key.F11];
-        public KeyControl f12Key => this[Key.F12];
     }
 
     public sealed class Mouse : Pointer
     {
+        static Mouse() => InputSystem.Update();
         public static Mouse current { get; internal set; }
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
@@ -200,10 +118,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonEast => this[GamepadButton.East];
         public ButtonControl buttonWest => this[GamepadButton.West];
         public ButtonControl buttonNorth => this[GamepadButton.North];
-        public ButtonControl aButton => buttonSouth;
-        public ButtonControl bButton => buttonEast;
-        public ButtonControl xButton => buttonWest;
-        public ButtonControl yButton => buttonNorth;
         public ButtonControl startButton => this[GamepadButton.Start];
         public ButtonControl selectButton => this[GamepadButton.Select];
         public ButtonControl leftShoulder => this[GamepadButton.LeftShoulder];
@@ -219,9 +133,6 @@ namespace UnityEngine.InputSystem
         public float highFrequency { get; private set; }
         public Gamepad() { dpad = new DpadControl(this[GamepadButton.DpadUp], this[GamepadButton.DpadDown], this[GamepadButton.DpadLeft], this[GamepadButton.DpadRight]); }
         public void SetMotorSpeeds(float low, float high) { lowFrequency = low; highFrequency = high; }
-        public void ResetHaptics() => SetMotorSpeeds(0, 0);
-        public void PauseHaptics() { }
-        public void ResumeHaptics() { }
         internal override void Latch() { foreach (var b in buttons) b.Latch(); leftStick.Latch(); rightStick.Latch(); }
         internal override void Apply(object state)
         {
@@ -323,7 +234,6 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
 
     /// <summary>Holder for a PlayerInput's action set; the prototype turns it off and feeds its boat directly.</summary>
     public class PlayerInput : MonoBehaviour { }
@@ -351,16 +261,11 @@ namespace UnityEngine.InputSystem.Controls
         float value, before;
         public bool isPressed => value >= 0.5f;
         public bool wasPressedThisFrame => value >= 0.5f && before < 0.5f;
-        public bool wasReleasedThisFrame => value < 0.5f && before >= 0.5f;
         public float ReadValue() => value;
         internal void Latch() => before = value;
         internal void Set(bool down) => value = down ? 1 : 0;
         internal void Set(float v) => value = v;
         public static implicit operator float(ButtonControl b) => b.value;
-    }
-    internal sealed class AnyOf : ButtonControl
-    {
-        public AnyOf(ButtonControl a, ButtonControl b) { Set(Math.Max(a.ReadValue(), b.ReadValue())); }
     }
 
     public sealed class KeyControl : ButtonControl
@@ -447,8 +352,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public int touchId;
         public Vector2 position, delta;
         public TouchPhase phase;
-        public byte tapCount;
-        public double startTime;
         public Vector2 startPosition;
     }
 }
@@ -476,9 +379,7 @@ namespace UnityEngine.InputSystem.EnhancedTouch
         public Vector2 screenPosition { get; private set; }
         public Vector2 delta { get; private set; }
         public Vector2 startScreenPosition { get; private set; }
-        public bool began => phase == TouchPhase.Began;
         public bool ended => phase == TouchPhase.Ended || phase == TouchPhase.Canceled;
-        public bool isInProgress => !ended && phase != TouchPhase.None;
         public Touchscreen screen { get; private set; }
 
         /// <summary>The touches of every touchscreen in this frame, in finger order.</summary>

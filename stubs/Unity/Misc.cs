@@ -17,45 +17,27 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool SetData(float[] values, int offset) { Array.Copy(values, 0, data, offset, Math.Min(values.Length, data.Length - offset)); return true; }
-        public bool GetData(float[] into, int offset) { Array.Copy(data, offset, into, 0, Math.Min(into.Length, data.Length - offset)); return true; }
-        public bool LoadAudioData() => true;
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
     public sealed class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1;
         public float pitch { get; set; } = 1;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
         public float panStereo { get; set; }
-        public float dopplerLevel { get; set; } = 1;
-        public float minDistance { get; set; } = 1;
         public float maxDistance { get; set; } = 500;
         public int priority { get; set; } = 128;
         public float spread { get; set; }
-        public float reverbZoneMix { get; set; } = 1;
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool bypassEffects { get; set; }
-        public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying { get; private set; }
         public float time { get; set; }
-        public int timeSamples { get; set; }
         public void Play() => isPlaying = clip != null;
         public void Play(ulong delay) => Play();
         public void PlayScheduled(double at) => Play();
-        public void PlayDelayed(float delay) => Play();
-        public void SetScheduledStartTime(double at) { }
-        public void SetScheduledEndTime(double at) { }
         public void PlayOneShot(AudioClip c, float scale = 1) { }
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = clip != null;
-        public static void PlayClipAtPoint(AudioClip c, Vector3 p, float volume = 1) { }
     }
     public sealed class AudioListener : Behaviour
     {
@@ -66,10 +48,7 @@ namespace UnityEngine
     {
         /// <summary>The audio clock follows the game's real-time clock.</summary>
         public static double dspTime => Time.realtimeSinceStartupAsDouble;
-        public static int outputSampleRate => 48000;
-        public static AudioSpeakerMode speakerMode { get; set; } = AudioSpeakerMode.Stereo;
     }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2 }
 
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
@@ -85,7 +64,7 @@ namespace UnityEngine
         {
             public ParticleSystemCurveMode mode;
             public float constant, constantMin, constantMax, curveMultiplier;
-            public AnimationCurve curve, curveMin, curveMax;
+            public AnimationCurve curve, curveMin;
             public MinMaxCurve(float c) : this() { constant = constantMax = c; mode = ParticleSystemCurveMode.Constant; }
             public MinMaxCurve(float min, float max) : this() { constantMin = min; constantMax = max; mode = ParticleSystemCurveMode.TwoConstants; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; mode = ParticleSystemCurveMode.Curve; }
@@ -105,11 +84,9 @@ namespace UnityEngine
         public struct Burst { public float time; public MinMaxCurve count; public Burst(float time, short count) { this.time = time; this.count = count; } public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; } }
         public struct EmitParams
         {
-            public Vector3 position, velocity, rotation3D, angularVelocity3D;
+            public Vector3 position, velocity, rotation3D;
             public float startSize, startLifetime, rotation;
-            public Vector3 startSize3D;
             public Color32 startColor;
-            public bool applyShapeToPosition;
         }
         internal sealed class Settings
         {
@@ -123,14 +100,11 @@ namespace UnityEngine
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public Vector3 position, rotation, scale = Vector3.one;
             public Mesh mesh;
-            public Burst[] bursts = new Burst[0];
         }
         internal Settings settings = new Settings();
         bool playing;
         public int particleCount { get; private set; }
         public bool isPlaying => playing;
-        public bool isEmitting => playing && settings.emission;
-        public bool isStopped => !playing && particleCount == 0;
         public float time { get; set; }
         public void Play(bool withChildren = true) => playing = true;
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting)
@@ -143,7 +117,6 @@ namespace UnityEngine
         public void Emit(int count) => particleCount = Math.Min(settings.maxParticles, particleCount + count);
         public void Emit(EmitParams p, int count) => Emit(count);
         public void Simulate(float t, bool withChildren = true, bool restart = true) { }
-        public bool IsAlive(bool withChildren = true) => playing || particleCount > 0;
         internal override Component Duplicate() { var c = (ParticleSystem)base.Duplicate(); c.settings = (Settings)settings.GetType().GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(settings, null); return c; }
 
         public MainModule main => new MainModule(this);
@@ -167,7 +140,6 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get => s.startRotation; set => s.startRotation = value; }
             public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
             public MinMaxCurve gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value.constant; }
-            public float gravityModifierMultiplier { get => s.gravityModifier; set => s.gravityModifier = value; }
             public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; }
             public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
@@ -179,11 +151,7 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem p) { s = p.settings; }
             public bool enabled { get => s.emission; set => s.emission = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value.constant; }
-            public float rateOverTimeMultiplier { get => s.rateOverTime; set => s.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value.constant; }
-            public void SetBursts(Burst[] bursts) => s.bursts = bursts;
-            public void SetBurst(int i, Burst b) { if (i < s.bursts.Length) s.bursts[i] = b; }
-            public int burstCount { get => s.bursts.Length; set => Array.Resize(ref s.bursts, value); }
         }
         public struct ShapeModule
         {
@@ -195,7 +163,6 @@ namespace UnityEngine
             public float radius { get => s.radius; set => s.radius = value; }
             public float radiusThickness { get => s.radiusThickness; set => s.radiusThickness = value; }
             public float arc { get => s.arc; set => s.arc = value; }
-            public float randomDirectionAmount { get => s.randomizeDirection; set => s.randomizeDirection = value; }
             public Vector3 position { get => s.position; set => s.position = value; }
             public Vector3 rotation { get => s.rotation; set => s.rotation = value; }
             public Vector3 scale { get => s.scale; set => s.scale = value; }
@@ -238,11 +205,6 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public Mesh mesh { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float lengthScale { get; set; } = 2;
-        public float velocityScale { get; set; }
-        public Material trailMaterial { get; set; }
         public ParticleSystemRenderSpace alignment { get; set; }
     }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
@@ -253,12 +215,9 @@ namespace UnityEngine
     public sealed class AnimationClip : Motion
     {
         public float length { get; set; } = 1;
-        public float frameRate { get; set; } = 30;
-        public bool isLooping { get; set; }
         public WrapMode wrapMode { get; set; }
-        public void SampleAnimation(GameObject go, float time) { }
     }
-    public sealed class Avatar : Object { public bool isHuman => false; public bool isValid => true; }
+    public sealed class Avatar : Object { public bool isHuman => false; }
     public sealed class Animator : Behaviour
     {
         public bool applyRootMotion { get; set; }
@@ -266,23 +225,16 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public float speed { get; set; } = 1;
         public bool isHuman => avatar != null && avatar.isHuman;
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         /// <summary>Without a humanoid avatar no bone is mapped; a child named after the bone stands for it.</summary>
         public Transform GetBoneTransform(HumanBodyBones bone) =>
             gameObject.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == bone.ToString());
         public void SetFloat(string n, float v) => parameters[n] = v;
-        public void SetBool(string n, bool v) => parameters[n] = v;
         public void SetInteger(string n, int v) => parameters[n] = v;
-        public void SetTrigger(string n) => parameters[n] = true;
         public float GetFloat(string n) => parameters.TryGetValue(n, out var v) && v is float f ? f : 0;
-        public bool GetBool(string n) => parameters.TryGetValue(n, out var v) && v is bool b && b;
         public void Play(string state, int layer = -1, float t = 0) { }
-        public void CrossFade(string state, float t) { }
-        public void Rebind() { }
         public void Update(float dt) { }
     }
-    public class RuntimeAnimatorController : Object { }
 
     [Serializable]
     public struct LayerMask
@@ -290,16 +242,12 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int GetMask(params string[] names) => 0;
-        public static int NameToLayer(string name) => -1;
-        public static string LayerToName(int layer) => "";
     }
 }
 
 namespace UnityEngine.Playables
 {
     public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
-    public enum PlayState { Paused, Playing }
 
     /// <summary>A graph of playables that keeps its nodes, weights and times; evaluation moves their clocks.</summary>
     public struct PlayableGraph
@@ -312,14 +260,12 @@ namespace UnityEngine.Playables
         public void Destroy() { if (data != null) data.valid = false; }
         public void Play() => data.playing = true;
         public void Stop() => data.playing = false;
-        public bool IsPlaying() => data.playing;
         public void SetTimeUpdateMode(DirectorUpdateMode mode) => data.mode = mode;
         public void Evaluate(float dt = 0) { foreach (var n in data.nodes) n.time += dt * n.speed; }
         public bool Connect<U, V>(U source, int sourcePort, V destination, int destinationPort) where U : struct, IPlayable where V : struct, IPlayable => true;
         internal Node Add(object source, int inputs) { var n = new Node { weights = new float[inputs], source = source }; data.nodes.Add(n); return n; }
     }
     public interface IPlayable { }
-    public struct Playable : IPlayable { internal PlayableGraph.Node node; }
     public interface IPlayableOutput { }
 }
 
@@ -331,21 +277,13 @@ namespace UnityEngine.Animations
         internal PlayableGraph.Node node;
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0) => new AnimationMixerPlayable { node = graph.Add(null, inputCount) };
         public void SetInputWeight(int input, float weight) { if (input < node.weights.Length) node.weights[input] = weight; }
-        public float GetInputWeight(int input) => node.weights[input];
-        public int GetInputCount() => node.weights.Length;
-        public void SetInputCount(int n) => Array.Resize(ref node.weights, n);
     }
     public struct AnimationClipPlayable : IPlayable
     {
         internal PlayableGraph.Node node;
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { node = graph.Add(clip, 0) };
-        public AnimationClip GetAnimationClip() => node.source as AnimationClip;
         public void SetTime(double t) => node.time = t;
-        public double GetTime() => node.time;
         public void SetSpeed(double s) => node.speed = s;
-        public double GetSpeed() => node.speed;
-        public void SetApplyFootIK(bool on) { }
-        public void SetDuration(double d) { }
         public void Pause() => node.speed = 0;
         public void Play() { }
     }
@@ -353,7 +291,6 @@ namespace UnityEngine.Animations
     {
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput();
         public void SetSourcePlayable<V>(V playable, int port = 0) where V : struct, IPlayable { }
-        public void SetWeight(float w) { }
     }
 }
 
@@ -364,10 +301,6 @@ namespace UnityEngine.EventSystems
     public sealed class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject g) => currentSelectedGameObject = g;
-        public bool IsPointerOverGameObject() => false;
     }
 }
 
@@ -395,21 +328,19 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { public string name => "Main"; public int buildIndex => 0; public bool isLoaded => true; public GameObject[] GetRootGameObjects() => Player.objects.Where(g => g && g.transform.parent == null).ToArray(); }
+    public struct Scene { public string name => "Main"; public GameObject[] GetRootGameObjects() => Player.objects.Where(g => g && g.transform.parent == null).ToArray(); }
     public enum LoadSceneMode { Single, Additive }
     public static class SceneManager
     {
         public static Scene GetActiveScene() => new Scene();
         public static void LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single) => Debug.Log("LoadScene: " + name);
         public static void LoadScene(int index, LoadSceneMode mode = LoadSceneMode.Single) => Debug.Log("LoadScene: " + index);
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
     }
 }
 
 namespace UnityEngine.UI
 {
-    public class Graphic : EventSystems.UIBehaviour { public Color color { get; set; } = Color.white; public bool raycastTarget { get; set; } = true; }
+    public class Graphic : EventSystems.UIBehaviour { public Color color { get; set; } = Color.white; }
     public class Text : Graphic { public string text { get; set; } = ""; public int fontSize { get; set; } = 14; public Font font { get; set; } public TextAnchor alignment { get; set; } }
-    public class Image : Graphic { public Sprite sprite { get; set; } public float fillAmount { get; set; } = 1; }
-    public class Button : EventSystems.UIBehaviour { public Events.UnityEvent onClick { get; } = new Events.UnityEvent(); public bool interactable { get; set; } = true; }
+    public class Button : EventSystems.UIBehaviour { }
 }

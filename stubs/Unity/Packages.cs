@@ -3,12 +3,7 @@
 // flat at height 0 everywhere, and an issued request completes at the start of every frame).
 namespace Unity.Mathematics
 {
-    public static class math
-    {
-        public static float clamp(float x, float a, float b) => x < a ? a : x > b ? b : x;
-        public static float lerp(float a, float b, float t) => a + (b - a) * t;
-        public static float saturate(float x) => clamp(x, 0, 1);
-    }
+    public static class math { }
 }
 
 namespace SC.StylizedWater3

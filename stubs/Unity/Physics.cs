@@ -9,7 +9,6 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
@@ -19,7 +18,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider { get; internal set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public class Collider : Component
@@ -50,7 +48,7 @@ namespace UnityEngine
             return true;
         }
     }
-    public sealed class PhysicsMaterial : Object { public float dynamicFriction { get; set; } public float staticFriction { get; set; } public float bounciness { get; set; } }
+    public sealed class PhysicsMaterial : Object { }
     public sealed class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -79,21 +77,12 @@ namespace UnityEngine
             }
         }
     }
-    public sealed class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-        internal override Bounds Local => sharedMesh != null ? sharedMesh.bounds : base.Local;
-    }
 
     public sealed class CharacterController : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2;
-        public float slopeLimit { get; set; } = 45;
-        public float stepOffset { get; set; } = 0.3f;
-        public float skinWidth { get; set; } = 0.08f;
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
         internal override Bounds Local => new Bounds(center, new Vector3(radius * 2, Mathf.Max(height, radius * 2), radius * 2));
@@ -109,7 +98,6 @@ namespace UnityEngine
             velocity = Time.deltaTime > 0 ? (end - start) / Time.deltaTime : Vector3.zero;
             return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
-        public bool SimpleMove(Vector3 speed) { Move((speed + Physics.gravity) * Time.deltaTime); return isGrounded; }
     }
     [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
@@ -123,16 +111,11 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
         public float maxAngularVelocity { get; set; } = 7;
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 inertiaTensor { get; set; } = Vector3.zero;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -147,30 +130,9 @@ namespace UnityEngine
             }
         }
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(f), mode);
-        public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
-        {
-            switch (mode)
-            {
-                case ForceMode.Force: torque += t; break;
-                case ForceMode.Acceleration: torque += Vector3.Scale(t, Inertia); break;
-                case ForceMode.Impulse: angularVelocity += Div(t, Inertia); break;
-                case ForceMode.VelocityChange: angularVelocity += t; break;
-            }
-        }
-        public void AddRelativeTorque(Vector3 t, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(t), mode);
-        public void AddForceAtPosition(Vector3 f, Vector3 at, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(f, mode);
-            AddTorque(Vector3.Cross(at - worldCenterOfMass, f), mode);
-        }
-        public Vector3 GetPointVelocity(Vector3 p) => linearVelocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
         public void MovePosition(Vector3 p) => transform.position = p;
         public void MoveRotation(Quaternion r) => transform.rotation = r;
         public void Sleep() { linearVelocity = angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
-        public void ResetInertiaTensor() => inertiaTensor = Vector3.zero;
 
         /// <summary>Diagonal inertia of a solid box as big as the body's colliders (a unit box when it has none).</summary>
         Vector3 Inertia
@@ -239,8 +201,6 @@ namespace UnityEngine
             Raycast(new Ray(origin, direction), out hit, maxDistance, mask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) =>
             Raycast(new Ray(origin, direction), out _, maxDistance, mask);
-        public static Collider[] OverlapSphere(Vector3 p, float radius, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Live().Where(c => (c.bounds.ClosestPoint(p) - p).sqrMagnitude <= radius * radius).ToArray();
 
         /// <summary>One fixed step: bodies integrate, then trigger overlaps are compared with the last step's.</summary>
         internal static void Step(float dt)

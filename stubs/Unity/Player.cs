@@ -122,16 +122,12 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
         public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time;
-        public static float fixedTime => time;
-        public static float fixedUnscaledTime => unscaledTime;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3;
         public static float smoothDeltaTime => deltaTime;
         public static bool inFixedTimeStep { get; internal set; }
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         internal static void Advance(float dt)
         {
             frameCount++;
@@ -145,8 +141,6 @@ namespace UnityEngine
 
     public enum RuntimePlatform { WindowsPlayer = 2, OSXPlayer = 1, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, WindowsEditor = 7, WebGLPlayer = 17 }
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum SystemLanguage { English = 10, Unknown = 43 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
 
     public static class Application
     {
@@ -155,8 +149,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceivedThreaded;
         public static string dataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "Regatta_Data");
         public static string persistentDataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, ".data");
-        public static string temporaryCachePath => Path.GetTempPath();
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static bool isEditor => false;
@@ -165,13 +157,7 @@ namespace UnityEngine
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string version => "1.0";
-        public static string productName => "Regatta";
-        public static string companyName => "";
-        public static string unityVersion => "6000.0";
         public static string buildGUID => "00000000000000000000000000000000";
-        public static string identifier => "regatta";
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode) => Player.RequestQuit(exitCode);
         public static void OpenURL(string url) => Console.WriteLine("OpenURL: " + url);
@@ -185,7 +171,6 @@ namespace UnityEngine
     public static class Debug
     {
         static readonly object gate = new object();
-        public static bool isDebugBuild => false;
         static void Write(LogType type, object message, string stack = "")
         {
             string text = message?.ToString() ?? "Null";
@@ -197,18 +182,13 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception e) => Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace ?? "");
         public static void LogException(Exception e, Object context) => LogException(e);
         public static void Assert(bool condition, string message = "") { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float d = 0) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c = default, float d = 0) { }
     }
 
     public static class PlayerPrefs
@@ -236,9 +216,6 @@ namespace UnityEngine
             Values.TryGetValue(key, out var v) && v is JsonValue j && j.TryGetValue(out float f) ? f : fallback;
         public static string GetString(string key, string fallback = "") =>
             Values.TryGetValue(key, out var v) && v is JsonValue j && j.TryGetValue(out string s) ? s : fallback;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) { if (Values.Remove(key)) Save(); }
-        public static void DeleteAll() { Values.Clear(); Save(); }
         public static void Save()
         {
             if (values == null) return;
@@ -339,22 +316,19 @@ namespace UnityEngine
     }
 
     public struct RefreshRate { public uint numerator, denominator; public double value => denominator == 0 ? 0 : (double)numerator / denominator; }
-    public struct Resolution { public int width, height; public RefreshRate refreshRateRatio; public int refreshRate => (int)refreshRateRatio.value; }
+    public struct Resolution { public int width, height; public RefreshRate refreshRateRatio; }
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
-    public static class SleepTimeout { public const int NeverSleep = -1, SystemSetting = -2; }
+    public static class SleepTimeout { public const int SystemSetting = -2; }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96;
         public static Rect safeArea => new Rect(0, 0, width, height);
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
         public static bool fullScreen { get; set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
     }
@@ -381,6 +355,5 @@ namespace UnityEngine
             return o as T;
         }
         public static Object Load(string path) => Load<Object>(path);
-        public static void UnloadUnusedAssets() { }
     }
 }

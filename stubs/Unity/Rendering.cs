@@ -21,10 +21,8 @@ namespace UnityEngine
     public enum LightShadows { None, Hard, Soft }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2 }
     public enum LineAlignment { View, TransformZ }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
 
     public sealed class Mesh : Object
     {
@@ -34,16 +32,12 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = value ?? new Vector3[0]; RecalculateBounds(); } }
         public int[] triangles { get => (int[])tris.Clone(); set => tris = value ?? new int[0]; }
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector2[] uv2 { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
         public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
         public int subMeshCount { get => subs.Count; set { while (subs.Count < value) subs.Add(new int[0]); if (value < subs.Count) subs.RemoveRange(value, subs.Count - value); } }
-        public IndexFormat indexFormat { get; set; }
-        public bool isReadable => true;
         public void Clear() { verts = new Vector3[0]; tris = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
@@ -52,14 +46,12 @@ namespace UnityEngine
         public void SetTriangles(int[] t, int submesh, bool calculateBounds = true) { subMeshCount = Math.Max(subMeshCount, submesh + 1); subs[submesh] = (int[])t.Clone(); }
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetTriangles(indices.ToArray(), submesh);
-        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetColors(List<Color32> c) => colors32 = c.ToArray();
         public void SetColors(Color[] c) => colors = c;
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); else uv2 = u.ToArray(); }
         public void SetUVs(int channel, List<Vector4> u) { }
         public void SetUVs(int channel, List<Vector3> u) { }
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(verts); }
         public void RecalculateNormals()
         {
             var n = new Vector3[verts.Length];
@@ -78,26 +70,8 @@ namespace UnityEngine
             foreach (var v in verts) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateTangents() { }
         public void MarkDynamic() { }
-        public void Optimize() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void CombineMeshes(CombineInstance[] parts, bool mergeSubMeshes = true, bool useMatrices = true)
-        {
-            var v = new List<Vector3>(); var t = new List<int>(); var c = new List<Color>(); var u = new List<Vector2>();
-            foreach (var part in parts)
-            {
-                if (part.mesh == null) continue;
-                int start = v.Count;
-                v.AddRange(part.mesh.verts.Select(p => useMatrices ? part.transform.MultiplyPoint3x4(p) : p));
-                t.AddRange(part.mesh.tris.Select(i => i + start));
-                c.AddRange(part.mesh.colors.Length == part.mesh.vertexCount ? part.mesh.colors : Enumerable.Repeat(Color.white, part.mesh.vertexCount));
-                u.AddRange(part.mesh.uv.Length == part.mesh.vertexCount ? part.mesh.uv : Enumerable.Repeat(Vector2.zero, part.mesh.vertexCount));
-            }
-            vertices = v.ToArray(); tris = t.ToArray(); colors = c.ToArray(); uv = u.ToArray();
-        }
     }
-    public struct CombineInstance { public Mesh mesh; public Matrix4x4 transform; public int subMeshIndex; }
 
     public class Shader : Object
     {
@@ -115,8 +89,6 @@ namespace UnityEngine
         public static void SetGlobalTexture(int id, Texture v) => globals[id] = v;
         public static void EnableKeyword(string k) { }
         public static void DisableKeyword(string k) { }
-        public static float GetGlobalFloat(string name) => globals.TryGetValue(PropertyToID(name), out var v) && v is float f ? f : 0;
-        public bool isSupported => true;
     }
 
     /// <summary>Holds named properties the way a material or property block does.</summary>
@@ -136,24 +108,20 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 v) => values[id] = v;
         public void SetTexture(string n, Texture v) => values[Shader.PropertyToID(n)] = v;
         public void SetTexture(int id, Texture v) => values[id] = v;
-        public void SetMatrix(int id, Matrix4x4 v) => values[id] = v;
-        public void SetFloatArray(int id, float[] v) => values[id] = v;
         public void SetVectorArray(int id, Vector4[] v) => values[id] = v;
         public void SetVectorArray(string n, Vector4[] v) => values[Shader.PropertyToID(n)] = v;
         public float GetFloat(string n) => Get(Shader.PropertyToID(n), 0f);
         public float GetFloat(int id) => Get(id, 0f);
         public Color GetColor(string n) => Get(Shader.PropertyToID(n), Color.white);
         public Color GetColor(int id) => Get(id, Color.white);
-        public Vector4 GetVector(int id) => Get(id, Vector4.zero);
         public Texture GetTexture(string n) => Get<Texture>(Shader.PropertyToID(n), null);
         public Texture GetTexture(int id) => Get<Texture>(id, null);
         public bool HasProperty(string n) => true;
         public bool HasProperty(int id) => true;
-        public bool HasFloat(int id) => values.ContainsKey(id);
         public void Clear() => values.Clear();
     }
 
-    public sealed class MaterialPropertyBlock : PropertyHolder { public bool isEmpty => values.Count == 0; }
+    public sealed class MaterialPropertyBlock : PropertyHolder { }
 
     public class Material : PropertyHolder
     {
@@ -162,21 +130,13 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get => GetColor("_BaseColor"); set { SetColor("_BaseColor", value); SetColor("_Color", value); } }
         public Texture mainTexture { get => GetTexture("_BaseMap"); set { SetTexture("_BaseMap", value); SetTexture("_MainTex", value); } }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public Vector2 mainTextureOffset { get; set; }
         public int renderQueue { get; set; } = 2000;
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         readonly HashSet<string> keywords = new HashSet<string>();
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public void SetOverrideTag(string tag, string value) { }
-        public void SetShaderPassEnabled(string pass, bool on) { }
-        public void CopyPropertiesFromMaterial(Material m) { foreach (var kv in m.values) values[kv.Key] = kv.Value; }
     }
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
 
     public class Texture : Object
     {
@@ -185,14 +145,12 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
     }
 
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
         public TextureFormat format { get; }
-        public int mipmapCount => 1;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear = false)
         {
@@ -203,13 +161,8 @@ namespace UnityEngine
         static Texture2D white;
         public static Texture2D whiteTexture => white ??= new Texture2D(4, 4) { name = "White" };
         static Texture2D black;
-        public static Texture2D blackTexture => black ??= Filled(Color.black);
-        static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.pixels = Enumerable.Repeat(c, 16).ToArray(); return t; }
 
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(Mathf.Repeat(u, 1) * width), Mathf.FloorToInt(Mathf.Repeat(v, 1) * height));
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
         public void SetPixels(Color[] c) => pixels = (Color[])c.Clone();
         public void SetPixels(int x, int y, int w, int h, Color[] c)
@@ -217,18 +170,11 @@ namespace UnityEngine
             for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, c[j * w + i]);
         }
         public void SetPixels32(Color32[] c) => pixels = c.Select(p => (Color)p).ToArray();
-        public void SetPixelData<T>(T[] data, int mip) where T : struct
-        {
-            if (data is Color32[] c32) SetPixels32(c32);
-            else if (data is byte[] b) for (int i = 0; i * 4 + 3 < b.Length && i < pixels.Length; i++) pixels[i] = new Color32(b[i * 4], b[i * 4 + 1], b[i * 4 + 2], b[i * 4 + 3]);
-        }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
         public void ReadPixels(Rect source, int x, int y, bool recalculateMipMaps = true)
         {
             for (int j = 0; j < (int)source.height; j++) for (int i = 0; i < (int)source.width; i++) SetPixel(x + i, y + j, Color.clear);
         }
-        public bool LoadImage(byte[] data) => false;
 
         /// <summary>Encodes the pixels as an 8-bit RGBA PNG.</summary>
         public byte[] EncodeToPNG()
@@ -290,13 +236,11 @@ namespace UnityEngine
         public void Release() { }
     }
 
-    public class Sprite : Object { }
 
     public class Renderer : Component
     {
         Material[] materials_ = new Material[0];
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Material sharedMaterial { get => materials_.FirstOrDefault(); set => materials_ = new[] { value }; }
@@ -306,7 +250,6 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
         public Material[] sharedMaterials { get => (Material[])materials_.Clone(); set => materials_ = (Material[])value.Clone(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds
         {
             get
@@ -320,17 +263,9 @@ namespace UnityEngine
                 return world;
             }
         }
-        public int sortingOrder { get; set; }
-        public LightProbeUsage lightProbeUsage { get; set; }
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; }
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
         readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
         public void SetPropertyBlock(MaterialPropertyBlock b) { block.values.Clear(); foreach (var kv in b.values) block.values[kv.Key] = kv.Value; }
-        public void GetPropertyBlock(MaterialPropertyBlock b) { b.values.Clear(); foreach (var kv in block.values) b.values[kv.Key] = kv.Value; }
         public void SetPropertyBlock(MaterialPropertyBlock b, int index) => SetPropertyBlock(b);
-        public bool HasPropertyBlock() => block.values.Count > 0;
         internal override Component Duplicate()
         {
             var copy = (Renderer)base.Duplicate();
@@ -338,9 +273,7 @@ namespace UnityEngine
             return copy;
         }
     }
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public sealed class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
-    public sealed class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } public Transform rootBone { get; set; } public bool updateWhenOffscreen { get; set; } }
+    public sealed class MeshRenderer : Renderer { }
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
@@ -353,8 +286,6 @@ namespace UnityEngine
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         public Vector3 GetPosition(int i) => points[i];
-        public void SetPositions(Vector3[] p) { positionCount = p.Length; Array.Copy(p, points, p.Length); }
-        public int GetPositions(Vector3[] into) { int n = Math.Min(into.Length, points.Length); Array.Copy(points, into, n); return n; }
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float startWidth { get; set; } = 1;
@@ -365,7 +296,6 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         internal override Component Duplicate() { var c = (LineRenderer)base.Duplicate(); c.points = (Vector3[])points.Clone(); return c; }
@@ -384,13 +314,11 @@ namespace UnityEngine
         public Gradient colorGradient { get; set; } = new Gradient();
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         public int positionCount => points.Count;
         public void Clear() => points.Clear();
-        public void AddPosition(Vector3 p) => points.Add(p);
         public void SetPosition(int i, Vector3 p) { if (i < points.Count) points[i] = p; }
         public Vector3 GetPosition(int i) => points[i];
     }
@@ -404,50 +332,30 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1;
         public float range { get; set; } = 10;
-        public float spotAngle { get; set; } = 30;
-        public float innerSpotAngle { get; set; } = 21;
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1;
-        public float shadowBias { get; set; }
-        public float shadowNormalBias { get; set; }
-        public float colorTemperature { get; set; } = 6570;
-        public bool useColorTemperature { get; set; }
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1;
     }
 
     public sealed class Camera : Behaviour
     {
         public static Camera main => Player.Live<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
         public static Camera current => main;
-        public static Camera[] allCameras => Player.Live<Camera>().ToArray();
         public float fieldOfView { get; set; } = 60;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000;
         public float aspect => pixelWidth / (float)pixelHeight;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public bool allowMSAA { get; set; } = true;
-        public bool allowHDR { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
-        public Matrix4x4 projectionMatrix { get; set; } = Matrix4x4.identity;
         public void Render() { }
-        public void ResetProjectionMatrix() { }
 
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
@@ -466,15 +374,11 @@ namespace UnityEngine
             float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             return transform.TransformPoint(new Vector3((v.x - 0.5f) * 2 * v.z * tan * aspect, (v.y - 0.5f) * 2 * v.z * tan, v.z));
         }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z));
-        public Vector3 ScreenToViewportPoint(Vector3 s) => new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
-        public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         public Ray ViewportPointToRay(Vector3 v)
         {
             Vector3 far = ViewportToWorldPoint(new Vector3(v.x, v.y, 1));
             return new Ray(transform.position, far - transform.position);
         }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
     }
 
     public static class RenderSettings
@@ -482,38 +386,24 @@ namespace UnityEngine
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = Color.gray;
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300;
         public static AmbientMode ambientMode { get; set; }
-        public static Color ambientLight { get; set; } = Color.gray;
         public static Color ambientSkyColor { get; set; } = Color.gray;
         public static Color ambientEquatorColor { get; set; } = Color.gray;
         public static Color ambientGroundColor { get; set; } = Color.gray;
-        public static float ambientIntensity { get; set; } = 1;
         public static Material skybox { get; set; }
         public static Light sun { get; set; }
-        public static float reflectionIntensity { get; set; } = 1;
-        public static DefaultReflectionMode defaultReflectionMode { get; set; }
-        public static Color subtractiveShadowColor { get; set; }
     }
 
     public static class QualitySettings
     {
         public static RenderPipelineAsset renderPipeline { get; set; }
-        public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; }
         public static float shadowDistance { get; set; } = 150;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-        public static float lodBias { get; set; } = 1;
-        public static int pixelLightCount { get; set; } = 4;
-        public static AnisotropicFiltering anisotropicFiltering { get; set; }
-        public static ColorSpace activeColorSpace => ColorSpace.Linear;
-        public static int GetQualityLevel() => 0;
-        public static void SetQualityLevel(int level, bool applyExpensiveChanges = true) { }
     }
     public enum ShadowQuality { Disable, HardOnly, All }
-    public enum AnisotropicFiltering { Disable, Enable, ForceEnable }
 
     public static class ScreenCapture
     {
@@ -523,16 +413,8 @@ namespace UnityEngine
             t.SetPixels(new Color[Screen.width * Screen.height]);
             return t;
         }
-        public static void CaptureScreenshot(string path) => File.WriteAllBytes(path, CaptureScreenshotAsTexture().EncodeToPNG());
     }
 
-    public static class Graphics
-    {
-        public static void Blit(Texture source, RenderTexture dest) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submesh, Material mat, Matrix4x4[] m, int count) { }
-        public static void DrawTexture(Rect r, Texture t) { }
-    }
 
     public sealed class Font : Object
     {
@@ -540,8 +422,6 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public static Font CreateDynamicFontFromOSFont(string name, int size) => new Font(name);
         public static Font CreateDynamicFontFromOSFont(string[] names, int size) => new Font(names.FirstOrDefault() ?? "");
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
-        public bool dynamic => true;
         public int fontSize { get; set; } = 16;
     }
 
@@ -556,7 +436,6 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
         public GradientMode mode { get; set; }
-        public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
         public Color Evaluate(float t)
         {
             Color c = Pick(colorKeys.Select(k => (k.time, k.color)).ToArray(), t);
@@ -586,11 +465,8 @@ namespace UnityEngine
     public sealed class AnimationCurve
     {
         public Keyframe[] keys { get; set; }
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
         public int length => keys.Length;
-        public void AddKey(float time, float value) { keys = keys.Append(new Keyframe(time, value)).OrderBy(k => k.time).ToArray(); }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
         {
             float s = (v1 - v0) / (t1 - t0);
@@ -621,14 +497,6 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum DefaultReflectionMode { Skybox, Custom }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum IndexFormat { UInt16, UInt32 }
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum CullMode { Off, Front, Back }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
     public class RenderPipelineAsset : ScriptableObject { }
     public static class GraphicsSettings
     {
@@ -637,31 +505,19 @@ namespace UnityEngine.Rendering
         public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline ?? defaultRenderPipeline;
     }
     public class VolumeProfile : ScriptableObject { }
-    public class Volume : Behaviour { public VolumeProfile profile { get; set; } public VolumeProfile sharedProfile { get; set; } public bool isGlobal { get; set; } = true; public float weight { get; set; } = 1; public float priority { get; set; } }
 }
 
 namespace UnityEngine.Rendering.Universal
 {
     public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
     public enum AntialiasingQuality { Low, Medium, High }
-    public enum MsaaQuality { Disabled = 1, _2x = 2, _4x = 4, _8x = 8 }
-    public enum CameraRenderType { Base, Overlay }
-    public enum UpscalingFilterSelection { Auto, Linear, Point, FSR, STP }
-    public enum ShadowResolution { _256 = 256, _512 = 512, _1024 = 1024, _2048 = 2048, _4096 = 4096 }
 
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
         public int msaaSampleCount { get; set; } = 1;
         public float renderScale { get; set; } = 1;
         public float shadowDistance { get; set; } = 50;
-        public int shadowCascadeCount { get; set; } = 1;
-        public bool supportsHDR { get; set; } = true;
-        public bool supportsCameraDepthTexture { get; set; }
-        public bool supportsCameraOpaqueTexture { get; set; }
         public VolumeProfile volumeProfile { get; set; }
-        public UpscalingFilterSelection upscalingFilter { get; set; }
-        public int maxAdditionalLightsCount { get; set; } = 4;
-        public bool useSRPBatcher { get; set; } = true;
     }
 
     public sealed class UniversalAdditionalCameraData : Behaviour
@@ -669,13 +525,6 @@ namespace UnityEngine.Rendering.Universal
         public bool renderPostProcessing { get; set; }
         public AntialiasingMode antialiasing { get; set; }
         public AntialiasingQuality antialiasingQuality { get; set; } = AntialiasingQuality.High;
-        public bool renderShadows { get; set; } = true;
-        public bool requiresDepthTexture { get; set; }
-        public bool requiresColorTexture { get; set; }
-        public CameraRenderType renderType { get; set; }
-        public bool stopNaN { get; set; }
-        public bool dithering { get; set; }
-        public LayerMask volumeLayerMask { get; set; }
     }
 
     public static class CameraExtensions
