@@ -37,7 +37,7 @@ namespace Regatta.Tests
         {
             var hit = GUI.LastDrawn.First(d => d.Kind != "image" && d.Text.Trim() == text);
             var at = new Vector2(hit.Screen.center.x, Screen.height - hit.Screen.center.y);
-            Mouse mouse = Mouse.current ?? InputSystem.AddDevice<Mouse>();
+            Mouse mouse = Mouse.current;
             mouse.Point(at, true);
             Frames(1);
             mouse.Point(at, false);
@@ -55,7 +55,7 @@ namespace Regatta.Tests
         /// <summary>Presses the key for one frame, as the host's press does.</summary>
         static string[] Tap(Key key)
         {
-            Keyboard keyboard = Keyboard.current ?? InputSystem.AddDevice<Keyboard>();
+            Keyboard keyboard = Keyboard.current;
             InputSystem.QueueStateEvent(keyboard, new KeyboardState(key));
             Frames(1);
             InputSystem.QueueStateEvent(keyboard, new KeyboardState());

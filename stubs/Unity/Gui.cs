@@ -217,7 +217,6 @@ namespace UnityEngine
                     enabled = true;
                     controlId = 0;
                     nextName = null;
-                    layout.Clear();
                     b.Message("OnGUI");
                 }
             }
@@ -323,8 +322,6 @@ namespace UnityEngine
             focusedName = name ?? "";
             focusedId = string.IsNullOrEmpty(name) ? 0 : names.FirstOrDefault(kv => kv.Value == name).Key;
         }
-
-        internal static readonly Stack<Matrix4x4> layout = new Stack<Matrix4x4>();
     }
 
     public sealed class GUILayoutOption { internal readonly float width, height; internal GUILayoutOption(float w, float h) { width = w; height = h; } }

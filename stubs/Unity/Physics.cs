@@ -116,7 +116,6 @@ namespace UnityEngine
         public float maxAngularVelocity { get; set; } = 7;
         public RigidbodyInterpolation interpolation { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public Vector3 inertiaTensor { get; set; } = Vector3.zero;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
@@ -139,7 +138,6 @@ namespace UnityEngine
         {
             get
             {
-                if (inertiaTensor != Vector3.zero) return inertiaTensor;
                 var colliders = GetComponentsInChildren<Collider>().Where(c => !c.isTrigger).ToList();
                 Vector3 s = Vector3.one;
                 if (colliders.Count > 0)

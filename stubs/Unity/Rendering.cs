@@ -160,7 +160,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, int mipCount, bool linear) : this(width, height, format, mipCount != 1, linear) { }
         static Texture2D white;
         public static Texture2D whiteTexture => white ??= new Texture2D(4, 4) { name = "White" };
-        static Texture2D black;
 
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
