@@ -271,7 +271,7 @@ public class BoatController : MonoBehaviour
         // Smooth tilt
         Vector3 smoothedNormal;
         if (waterSmoothing > 0f)
-            smoothedNormal = Vector3.Lerp(prevNormal, targetNormal, Time.smoothDeltaTime / waterSmoothing);
+            smoothedNormal = Vector3.Lerp(prevNormal, targetNormal, Time.fixedDeltaTime / waterSmoothing);
         else
             smoothedNormal = targetNormal;
 
@@ -383,7 +383,7 @@ public class BoatController : MonoBehaviour
         // Decay is scaled by the fixed step against 60 Hz: at a 1/60 s step with 0.95, sideways
         // speed keeps 5% per step. The velocity is rebuilt from the forward and right parts only,
         // so the part along the boat's up axis is dropped here.
-        lateralSpeed *= (1f - lateralDragNormal * Time.fixedDeltaTime * 60f);
+        lateralSpeed *= Mathf.Pow(1f - lateralDragNormal, Time.fixedDeltaTime * 60f);
         if (Mathf.Abs(lateralSpeed) < 0.01f) lateralSpeed = 0f;
 
         rb.linearVelocity = forward * forwardSpeed + right * lateralSpeed;
