@@ -90,7 +90,8 @@ namespace PlayerControl
                     if (debugLog) Debug.Log("[WheelInteraction] Releasing wheel");
                     ReleaseWheel();
                 }
-                else if (nearbyWheel != null && nearbyWheel.IsPlayerInRange(this.gameObject))
+                else if (nearbyWheel != null && nearbyWheel.IsPlayerInRange(this.gameObject)
+                         && (playerController == null || playerController.enabled))
                 {
                     if (debugLog) Debug.Log("[WheelInteraction] Grabbing wheel");
                     GrabWheel(nearbyWheel);
