@@ -520,7 +520,7 @@ public sealed class Lan : IDisposable
                         // its old number instead.
                         byte number = 2;
                         while (Array.IndexOf(numbers, number) >= 0 || Array.Exists(returns, r => r.Number == number && r.Round == race.Round && unchecked((uint)(Environment.TickCount - r.Since)) <= 30000)) number++;
-                        numbers[seat] = returning && returns[seat].Number > 0 ? returns[seat].Number : number;
+                        numbers[seat] = returning && returns[seat].Number > 0 && returns[seat].Round == race.Round && unchecked((uint)(Environment.TickCount - returns[seat].Since)) <= 30000 ? returns[seat].Number : number;
                         // The reservation is used up, and ballots, commands and flags are reset so
                         // nothing carries over from the seat's previous occupant.
                         returns[seat] = default;
