@@ -78,6 +78,27 @@ namespace Regatta.Tests
         }
 
         [Fact]
+        public void SettingsFaderFollowsTheMouseDrag()
+        {
+            OnTitlePage(_ =>
+            {
+                Click("Settings");
+                Rect label = GUI.LastDrawn.First(d => d.Text.StartsWith("Master ")).Screen;
+                float scale = label.width / 204;
+                Vector2 Bar(float along) => new Vector2(label.x + (216 + 176 * along) * scale, Screen.height - label.y - 14.5f * scale);
+                Mouse mouse = Mouse.current;
+                mouse.Point(Bar(0.5f), true);
+                Frames(1);
+                mouse.Point(Bar(0), true);
+                Frames(1);
+                mouse.Point(Bar(0), false);
+                string[] drawn = Frames(2);
+                Assert.Contains("Master    0%", drawn);
+                Assert.Contains("Vibration    50%", drawn);
+            });
+        }
+
+        [Fact]
         public void ShootingRangeSettingsAreCopiedAndSaved()
         {
             OnTitlePage(_ =>

@@ -70,7 +70,7 @@ public sealed partial class RegattaGame : MonoBehaviour {
             if (!pad && bar.Contains(Event.current.mousePosition) & Event.current.type == EventType.ScrollWheel) value = Mathf.Clamp(value + (Event.current.delta.y < 0 ? 1 : -1), 0, 4);
             // A drag moves the value only while this fader's name is the focused control name.
             if (!pad && Event.current.type == EventType.MouseDrag && GUI.GetNameOfFocusedControl() == name) value = Mathf.Clamp(Mathf.RoundToInt((Event.current.mousePosition.x - bar.x) / bar.width * 4), 0, 4);
-            if (!pad && Event.current.type == EventType.MouseDown) { GUI.FocusControl(name); GUI.changed = true; }
+            if (!pad && bar.Contains(Event.current.mousePosition) && Event.current.type == EventType.MouseDown) { GUI.FocusControl(name); GUI.changed = true; }
         }
         // A 30-unit square that flips the bool when clicked and shows a tick while it is on.
         void Toggle(int index, string name, ref bool on, bool right) {
