@@ -550,9 +550,9 @@ namespace Regatta
         /// </summary>
         internal void Shrouds(bool fore)
         {
-            // Starts a fresh offset list, so all thin lines here are recorded and earlier vertices
-            // get zero padding.
-            lineOffsets = new();
+            // Creates the offset list if needed, so all thin lines here are recorded and earlier
+            // vertices get zero padding.
+            lineOffsets ??= new();
             Vector3 chain = new(0, Yard(fore), Peak(fore).z), spike = chain - Vector3.up * .39f;
             for (int side = -1; side <= 1; side += 2)
             {
@@ -585,7 +585,7 @@ namespace Regatta
         /// </summary>
         internal void Rig(int section = -1)
         {
-            lineOffsets = new();
+            lineOffsets ??= new();
             foreach (bool fore in new[] { false, true })
             {
                 if (section >= 0 && section != (fore ? 1 : 0))
