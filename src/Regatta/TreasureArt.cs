@@ -505,13 +505,13 @@ namespace Regatta
         }
 
         /// <summary>
-        /// Makes 36×36 quads, 5,184 vertices. Vertices run from -1 to 0 on x and z in steps of
-        /// 1/36.
+        /// Makes 36×36 quads, 5,184 vertices. Vertices run from -1 to 1 on x and z in steps of
+        /// 2/36.
         /// </summary>
         private static Mesh Grid()
         {
             const int count=36;
-            Vector3 Point(int x,int z) { return new Vector3(x,0,z)*(1/(float)count)-new Vector3(1,0,1); }
+            Vector3 Point(int x,int z) { return new Vector3(x,0,z)*(2/(float)count)-new Vector3(1,0,1); }
             Form form=new Form();
             for(int x=0;x<count;x++)for(int z=0;z<count;z++)form.Quad(Point(x,z),Point(x,z+1),Point(x+1,z+1),Point(x+1,z),Color.white);
             Mesh mesh=form.Mesh("Maelstrom");
