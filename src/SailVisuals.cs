@@ -136,10 +136,9 @@ public class SailVisuals : MonoBehaviour
             targetSwing += oscillation;
         }
 
-        // This aims 5° beyond the target, against the current swing's sign (Sign(0) is 1). The
-        // lerp can then cross zero instead of only approaching it. While the booms are out, they
-        // settle about 5° short of targetSwing.
-        float targetSwingProactive = targetSwing - Mathf.Sign(currentBoomSwing) * 5f;
+        // When closing, this aims 5° below zero, so the lerp can cross zero instead of only
+        // approaching it. While the booms are out, they settle on targetSwing.
+        float targetSwingProactive = targetSwing <= 0f ? targetSwing - 5f : targetSwing;
 
         // With the defaults at 60 fps, the swing closes about 3% of the gap per frame (2 × 0.016).
         currentBoomSwing = Mathf.Lerp(currentBoomSwing,
