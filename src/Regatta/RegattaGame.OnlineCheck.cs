@@ -174,7 +174,7 @@ namespace Regatta
             Next,
         }
 
-#if REPEATED_IN_10 // RegattaGame.10.cs declares PadButton and Shape (with Shape.Rect); only that copy is built.
+#if REPEATED_IN_TOUCH // RegattaGame.Touch.cs declares PadButton and Shape (with Shape.Rect); only that copy is built.
         private struct PadButton
         {
             public Rect Bounds;
@@ -202,7 +202,7 @@ namespace Regatta
             Journal,
         }
 
-#if REPEATED_IN_10
+#if REPEATED_IN_TOUCH
         /// <summary>
         /// Each value is assigned to a PadButton through its Shape field.
         /// </summary>
