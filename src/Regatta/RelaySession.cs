@@ -242,7 +242,7 @@ namespace Regatta
                 }
                 // The magic and the state and command frame sizes are sent with the request, and
                 // Play later uses the same values.
-                await RelayWire.Write(stream, kind, key, 357712464, 3129, 44).ConfigureAwait(false);
+                await RelayWire.Write(stream, kind, key, Lan.Magic, Lan.StateSize, Lan.CommandSize).ConfigureAwait(false);
                 var reply = await RelayWire.Read(stream).ConfigureAwait(false);
                 // Quick and Resume answer with a role: Host or Join with a room code, or Retake,
                 // which joins that room without the recovery ticket.
@@ -310,7 +310,7 @@ namespace Regatta
                 // When joining, the relay side acts as host and sends state frames into the local
                 // game, with command frames flowing back; for Attach the roles swap.
                 var host = kind == RelayWire.Op.Join;
-                await RelayWire.Play(host ? stream : loop, host ? loop : stream, 357712464, 3129, 44,
+                await RelayWire.Play(host ? stream : loop, host ? loop : stream, Lan.Magic, Lan.StateSize, Lan.CommandSize,
                     token, () => { ws?.Abort(); peer.Dispose(); local.Dispose(); }).ConfigureAwait(false);
             }
             catch (Exception) when (token.IsCancellationRequested || kind == RelayWire.Op.Attach || playing) { }
