@@ -197,7 +197,7 @@ namespace Regatta
                 System.Random random = new System.Random(71);
                 return Paint(w, h, (x, y) =>
                 {
-                    float top = (float)Mathf.Min(y, h - 1 - y), side = Mathf.Min(x, w - 1 - x);
+                    float top = Mathf.Min(y, h - 1 - y), side = Mathf.Min(x, w - 1 - x);
                     // top is the distance to the nearer horizontal edge. A tail cuts a notch into
                     // the right end that runs deepest at the middle row. Without a tail, (side +
                     // top - 12)*0.707 bevels each corner at 45 degrees.

@@ -1339,7 +1339,7 @@ namespace Regatta
                 }
                 var neck = new Vector3(x - side * 1.4f, 5, -2);
                 for (var s = -1; s <= 1; s += 2)
-                    f.Taper(neck + Vector3.up * (float)s * 1.8f, neck - Vector3.right * side * 2, 0.31f, 0.31f, Signal);
+                    f.Taper(neck + Vector3.up * s * 1.8f, neck - Vector3.right * side * 2, 0.31f, 0.31f, Signal);
             }
 
             return Bake(f, route.Hidden ? "Smuggler's cave" : "Shortcut beacons");
