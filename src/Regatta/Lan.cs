@@ -1242,7 +1242,7 @@ public sealed class Lan : IDisposable
         {
             if (!Socket.Poll(0, SelectMode.SelectRead)) return false;
             int n = Socket.Receive(input, filled, input.Length - filled, SocketFlags.None);
-            if (n == 0) throw new SocketException(10054);
+            if (n == 0) throw new SocketException((int)SocketError.ConnectionReset);
             filled += n;
             if (filled < input.Length) return false;
             lastRead = Environment.TickCount;
@@ -1278,7 +1278,7 @@ public sealed class Lan : IDisposable
                 }
                 if (!Socket.Poll(0, SelectMode.SelectWrite)) return;
                 try { sent += Socket.Send(output, sent, output.Length - sent, SocketFlags.None); }
-                catch (SocketException e) when ((int)e.SocketErrorCode == 10035) { return; }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.WouldBlock) { return; }
                 if (Busy) return;
             }
         }
