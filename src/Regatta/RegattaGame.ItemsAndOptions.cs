@@ -335,15 +335,15 @@ namespace Regatta
             Effect(Power.Whirlpool, race.Pools[Owner].Life);
             Effect(Power.Bomb, race.Bombs[Owner].Life);
             Effect(Power.Wave, race.Waves[Owner].Life);
-            // inside keeps the longest remaining Life among rival whirlpools within 12 m (144 is
-            // 12 squared); a phased ship and its own pool are ignored.
+            // inside keeps the longest remaining Life among rival whirlpools within PoolRadius; a
+            // phased ship and its own pool are ignored.
             float inside = 0;
             for (int i = 0; i < 4; i++)
             {
                 Ship other = race.Ships[i];
                 Pool active = race.Pools[i];
                 if (i != Owner && !ship.Phased && active.Life > 0 &&
-                    (active.P - ship.P).LengthSquared() < 144) inside = Mathf.Max(inside, active.Life);
+                    (active.P - ship.P).LengthSquared() < Race.PoolRadius * Race.PoolRadius) inside = Mathf.Max(inside, active.Life);
                 // A rival whose fresh Parrot use targeted this ship raises a theft notice naming
                 // that rival.
                 if (other.Target == Owner && other.Used == Power.Parrot && other.UseFlash > 0)

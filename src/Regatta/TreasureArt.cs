@@ -228,7 +228,7 @@ namespace Regatta
                     s.Whirlpool.position=At(pool.P);
                     // Reaches full scale 12 once Life≥0.5. The 0.01 floor keeps the scale from
                     // collapsing to zero.
-                    s.Whirlpool.localScale=Vector3.one*(12*Mathf.Max(0.01f,Mathf.SmoothStep(0,1,pool.Life*2)));
+                    s.Whirlpool.localScale=Vector3.one*(Race.PoolRadius*Mathf.Max(0.01f,Mathf.SmoothStep(0,1,pool.Life*2)));
                 }
             }
         }
