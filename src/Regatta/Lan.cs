@@ -179,7 +179,7 @@ public sealed class Lan : IDisposable
     /// A seat is free when no human holds it and its reservation is missing, from another round or
     /// older than 30 s. The unsigned difference keeps the elapsed time right when TickCount wraps.
     /// </summary>
-    private bool Vacant(int seat) => !Human(seat) && (returns[seat].Ticket == null || returns[seat].Round != lastRound || unchecked((uint)(Environment.TickCount - returns[seat].Since)) > 30000);
+    private bool Vacant(int seat) => !Human(seat) && (returns[seat].Ticket == null || !returns[seat].Live(lastRound));
     public int Style { get; set; }
     internal byte[] RequestedTicket { get; set; }
     /// <summary>
@@ -519,8 +519,8 @@ public sealed class Lan : IDisposable
                         // taken and 3 reserved gives 4. A guest returning to its reservation keeps
                         // its old number instead.
                         byte number = 2;
-                        while (Array.IndexOf(numbers, number) >= 0 || Array.Exists(returns, r => r.Number == number && r.Round == race.Round && unchecked((uint)(Environment.TickCount - r.Since)) <= 30000)) number++;
-                        numbers[seat] = returning && returns[seat].Number > 0 && returns[seat].Round == race.Round && unchecked((uint)(Environment.TickCount - returns[seat].Since)) <= 30000 ? returns[seat].Number : number;
+                        while (Array.IndexOf(numbers, number) >= 0 || Array.Exists(returns, r => r.Number == number && r.Live(race.Round))) number++;
+                        numbers[seat] = returning && returns[seat].Number > 0 && returns[seat].Live(race.Round) ? returns[seat].Number : number;
                         // The reservation is used up, and ballots, commands and flags are reset so
                         // nothing carries over from the seat's previous occupant.
                         returns[seat] = default;
@@ -558,7 +558,7 @@ public sealed class Lan : IDisposable
         for (int seat = 0; seat < returns.Length; seat++)
         {
             var r = returns[seat];
-            if (r.Ticket != null && !Human(seat) && r.Round == race.Round && unchecked((uint)(Environment.TickCount - r.Since)) <= 30000 && ticket.AsSpan().SequenceEqual(r.Ticket)) return seat;
+            if (r.Ticket != null && !Human(seat) && r.Live(race.Round) && ticket.AsSpan().SequenceEqual(r.Ticket)) return seat;
         }
         return -4;
     }
@@ -1293,5 +1293,7 @@ public sealed class Lan : IDisposable
         public byte Number;
         public int Round;
         public int Since;
+        /// <summary>True when made in this round less than 30 s ago.</summary>
+        public bool Live(int round) => Round == round && unchecked((uint)(Environment.TickCount - Since)) <= 30000;
     }
 }
